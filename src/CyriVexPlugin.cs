@@ -2,7 +2,6 @@ using System;
 using BepInEx;
 using HarmonyLib;
 using Jotunn.Utils;
-using CyriVex.Commands;
 using CyriVex.Config;
 using CyriVex.Core;
 using CyriVex.Install;

@@ -43,7 +43,7 @@ namespace CyriVex.Install
 
                 ToolInstaller.Options opt = BuildOptions();
                 // Returns whether the owned file was written; the check below can still set this.
-                bool toolYamlChanged = ToolInstaller.WriteOwnedFile(assetDir, overwriteOwnedVersion: true, opt);
+                bool toolYamlChanged = ToolInstaller.WriteOwnedFile(assetDir, preferToolsSubfolder: true, opt);
 
                 // Upgrade stale owned files that predate the current contract.
                 string toolYaml = Path.Combine(toolsDir, "infinity_tools_cyrivex.yaml");

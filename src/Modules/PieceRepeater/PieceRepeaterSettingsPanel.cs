@@ -88,7 +88,7 @@ namespace CyriVex.Modules.PieceRepeater
             Label("Curve solver (A/B)", -145,-158, 18, 190, Color.white);
             _curveAlgorithmValue = Label("", 60,-158, 18, 150, Color.white);
             // Any value other than the current implementation switches back to it.
-            Button("Switch", 190,-158,88, () => { PluginConfig.PieceRepeaterCurveAlgorithm.Value = PluginConfig.PieceRepeaterCurveAlgorithm.Value == LineToolCurveAlgorithm.CurrentImplementation ? LineToolCurveAlgorithm.CentripetalCatmullRom : LineToolCurveAlgorithm.CurrentImplementation; Changed(); });
+            Button("Switch", 190,-158,88, () => { PluginConfig.PieceRepeaterCurveAlgorithm.Value = PluginConfig.PieceRepeaterCurveAlgorithm.Value == LineToolCurveAlgorithm.CurrentHermite ? LineToolCurveAlgorithm.CentripetalCatmullRom : LineToolCurveAlgorithm.CurrentHermite; Changed(); });
 
             Label("Smoothing distance (A)", -145,-204, 18, 190, Color.white);
             Button("-",5,-204,34, () => ChangeRadius(-.25f)); _radiusValue = Label("", 85,-204, 18, 90, Color.white);
@@ -164,9 +164,9 @@ namespace CyriVex.Modules.PieceRepeater
         private void RefreshLabels()
         {
             if (_curveValue) _curveValue.text = PluginConfig.PieceRepeaterRoundedCorners.Value ? "Curved" : "Linear";
-            if (_curveAlgorithmValue) _curveAlgorithmValue.text = PluginConfig.PieceRepeaterCurveAlgorithm.Value == LineToolCurveAlgorithm.CurrentImplementation ? "A: Current" : "B: Centripetal";
+            if (_curveAlgorithmValue) _curveAlgorithmValue.text = PluginConfig.PieceRepeaterCurveAlgorithm.Value == LineToolCurveAlgorithm.CurrentHermite ? "A: Current" : "B: Centripetal";
             // Only solver A reads the smoothing distance.
-            if (_radiusValue) _radiusValue.text = PluginConfig.PieceRepeaterCurveAlgorithm.Value == LineToolCurveAlgorithm.CurrentImplementation ? PluginConfig.PieceRepeaterCornerRadius.Value.ToString("0.##") + " m" : "Ignored in B";
+            if (_radiusValue) _radiusValue.text = PluginConfig.PieceRepeaterCurveAlgorithm.Value == LineToolCurveAlgorithm.CurrentHermite ? PluginConfig.PieceRepeaterCornerRadius.Value.ToString("0.##") + " m" : "Ignored in B";
             if (_gapValue) _gapValue.text = _controller.GapMeters.ToString("0.##") + " m";
             if (_heightValue) _heightValue.text = PluginConfig.PieceRepeaterLevelByDefault.Value ? "Level" : "Follow surface";
             if (_worldSnapValue) _worldSnapValue.text = PluginConfig.PieceRepeaterWorldDirectionSnap.Value ? "On (22.5°)" : "Off";

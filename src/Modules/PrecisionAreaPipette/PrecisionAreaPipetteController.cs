@@ -49,7 +49,7 @@ namespace CyriVex.Modules.PrecisionAreaPipette
 
             // These four actions are blocked so a click or key meant for the tool does not also
             // build, attack, remove or interact.
-            return action == ToolPlayerAction.Build
+            return action == ToolPlayerAction.BuildPlacement
                 || action == ToolPlayerAction.Attack
                 || action == ToolPlayerAction.Remove
                 || action == ToolPlayerAction.Interact;
@@ -938,7 +938,7 @@ namespace CyriVex.Modules.PrecisionAreaPipette
                 cornerC.y,
                 cornerC.z,
                 CandidateBuffer,
-                keepRefinements: persistRefinements);
+                persistRefinements: persistRefinements);
 
             EnsureRefinementRootsMapped();
         }

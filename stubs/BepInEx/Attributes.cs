@@ -1,0 +1,48 @@
+// Stand-in for BepInEx 5's plugin attributes: [BepInPlugin] metadata and [BepInDependency].
+using System;
+
+namespace BepInEx
+{
+    /// <summary>
+    /// The plugin's identity; Version is parsed so callers can compare and print it.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = new Version(Version);
+        }
+
+        public string GUID { get; }
+
+        public string Name { get; }
+
+        public Version Version { get; }
+    }
+
+    /// <summary>
+    /// Declares a plugin that must (or may) load first; the host reads it to order loading.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        public enum DependencyFlags
+        {
+            HardDependency = 1,
+            SoftDependency = 2
+        }
+
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        {
+            this.DependencyGUID = DependencyGUID;
+            this.Flags = Flags;
+        }
+
+        public string DependencyGUID { get; }
+
+        public DependencyFlags Flags { get; }
+    }
+}
