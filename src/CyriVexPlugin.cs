@@ -354,6 +354,7 @@ namespace CyriVex
             ToolActionGate.Reset();
             ToolInputRouter.Reset();
             ToolRuntime.Reset();
+            TerrainToolIconOverrides.Reset();
             PrefabPlacementMetadata.Shutdown();
             ScatterPreview.Shutdown();
             _pieceRepeaterController?.Shutdown();

@@ -114,6 +114,17 @@ namespace CyriVex.Integration
             }
         }
 
+        /// <summary>
+        /// Teardown unpatches Get, so a later plugin instance must patch, find the Raise icon and log afresh.
+        /// </summary>
+        internal static void Reset()
+        {
+            _ihPatchInstalled = false;
+            _lowerSprite = null;
+            _lowerIconAttempted = false;
+            LoggedOverrides.Clear();
+        }
+
         private static void LogOverride(string objectName)
         {
             if (LoggedOverrides.Add(objectName))
