@@ -75,20 +75,24 @@ namespace CyriVex.Tests
         }
 
         [Theory]
-        [InlineData("TerrainPaths.FinishKey LeftControl", "  finish: LeftControl\n", "hold Ctrl on the last click")]
-        [InlineData("TerrainPaths.SmoothKey RightShift", "smooth=RightShift?0.5:0", "Hold Right Shift there")]
-        [InlineData("LowerTerrain.InitialHeight 0.5", "  initialHeight: 0.5\n", "smooth=<mod1>?0.5:0")]
-        [InlineData("LineTool.SampleKey F", "description: Sample F; LMB adds waypoints", "Sample F; click a center")]
-        [InlineData("ScatterProps.InitialRadius 6", "  initialSize: 6\n  initialShape: circle\n  snapGround: true\n  tabIndex: 0\n", "sonic_scatter place")]
-        public void HookedSettingChangeRewritesToolFile(string setting, string expected, string alsoExpected)
+        [InlineData("TerrainPaths.FinishKey LeftControl", "  finish: LeftControl\n", "hold Ctrl on the last click", "label=Mouse0 Waypoint / Shift: Place")]
+        [InlineData("TerrainPaths.SmoothKey RightShift", "smooth=RightShift?0.5:0", "Hold Right Shift there", "label=Mouse2 Sample")]
+        [InlineData("LowerTerrain.InitialHeight 0.5", "  initialHeight: 0.5\n", "smooth=<mod1>?0.5:0", "label=Mouse2 Sample")]
+        [InlineData("LineTool.SampleKey F", "description: Sample F; LMB adds waypoints", "Sample F; click a center", "label=F Sample")]
+        [InlineData("LineTool.PlaceModifier LeftControl", "Ctrl+LMB places. Q/E", "Ctrl+LMB places. Q cycles", "label=Mouse0 Waypoint / Ctrl: Place")]
+        [InlineData("ScatterProps.InitialRadius 6", "  initialSize: 6\n  initialShape: circle\n  snapGround: true\n  tabIndex: 0\n", "sonic_scatter place", "label=Mouse2 Sample")]
+        public void HookedSettingChangeRewritesToolFileAndLineToolHints(string setting, string expected, string alsoExpected, string hint)
         {
             using HostRun run = new HostRun();
+            run.Run("tool Line Tool", ":frames 1");
             string before = ToolFile(run.ConfigDir);
 
-            string output = run.Run(":set " + setting);
+            string output = run.Run(":set " + setting, ":frames 1", "sonic_hint_status");
 
             string after = ToolFile(run.ConfigDir);
             Assert.Contains("Updated owned Infinity Hammer tool definitions.", output);
+            Assert.Contains("[Line Tool] Registered key hints", output);
+            Assert.Contains(hint, output);
             Assert.DoesNotContain(expected, before);
             Assert.Contains(expected, after);
             Assert.Contains(alsoExpected, after);
