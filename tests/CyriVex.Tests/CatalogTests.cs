@@ -15,12 +15,11 @@ namespace CyriVex.Tests
 {
     public class CatalogTests
     {
-        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
 
         [Fact]
         public void FirstStartGeneratesCatalogRefreshesAndHotReloadsIntoTheLineTool()
         {
-            using HostRun run = FirstStart();
+            using HostRun run = new HostRun();
             run.Run(":frames 2");
             string catalog = Path.Combine(run.ConfigDir, "CyriVex", "PrefabPlacement", "VanillaPieces.yml");
 
@@ -46,7 +45,7 @@ namespace CyriVex.Tests
         [Fact]
         public void GeometryDumpWritesOneRowPerBuildPieceAndRejectsExtraWords()
         {
-            using HostRun run = FirstStart();
+            using HostRun run = new HostRun();
             run.Run(":frames 2");
 
             string printed = run.Run("sonic_piece_geometry_dump");
@@ -168,17 +167,6 @@ namespace CyriVex.Tests
                 PrefabPlacementMetadata.Shutdown();
                 Directory.Delete(root, true);
             }
-        }
-
-        /// <summary>
-        /// The game loads the plugin once per process, so its "catalog built" flag stays set from
-        /// earlier sessions in this test process; a first start begins without it.
-        /// </summary>
-        private static HostRun FirstStart()
-        {
-            typeof(PrefabPlacementMetadata).GetField("_catalogInitialized", Private).SetValue(null, false);
-            typeof(PrefabPlacementMetadata).GetField("_nextCatalogAttempt", Private).SetValue(null, 0f);
-            return new HostRun();
         }
 
         private static string F(float value) => value.ToString("0.00", CultureInfo.InvariantCulture);

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using CyriVex.Modules.PieceRepeater;
 using CyriVex.Host;
 using Xunit;
 
@@ -14,6 +16,7 @@ namespace CyriVex.Tests
     /// </summary>
     internal sealed class HostRun : IDisposable
     {
+        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
         private readonly StringWriter _out = new StringWriter();
         private readonly TextWriter _previous = System.Console.Out;
 
@@ -23,6 +26,10 @@ namespace CyriVex.Tests
             Root = Path.Combine(Path.GetTempPath(), "cyrivex-" + Guid.NewGuid().ToString("N"), "BepInEx");
             Directory.CreateDirectory(Path.Combine(Root, "config"));
             prepare?.Invoke(Root);
+            // The game loads the plugin once per process, so its "catalog built" flag would stay set from
+            // an earlier run in this test process; each run starts as a new process does.
+            typeof(PrefabPlacementMetadata).GetField("_catalogInitialized", Private).SetValue(null, false);
+            typeof(PrefabPlacementMetadata).GetField("_nextCatalogAttempt", Private).SetValue(null, 0f);
             System.Console.SetOut(_out);
             Session = HostSession.Start(Root);
         }
