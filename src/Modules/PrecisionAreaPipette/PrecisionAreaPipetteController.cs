@@ -455,9 +455,11 @@ namespace CyriVex.Modules.PrecisionAreaPipette
             {
                 if (Phase == PrecisionAreaPipettePhase.Locked)
                 {
-                    // Once Locked, the corners are fixed. A set-corner click only shows this hint.
+                    // Once Locked, the corners are fixed. A set-corner click only shows this hint;
+                    // returning keeps UpdateHudText from overwriting it this frame.
                     _hudLine =
                         $"Precision Area Pipette{FormatCountDimsLine()}\nLocked — Home resets corners, Esc cancels\n(LMB does not resize)";
+                    return;
                 }
                 else
                 {
@@ -913,32 +915,21 @@ namespace CyriVex.Modules.PrecisionAreaPipette
 
         private void RecomputeFromThreeCorners(Vector3 a, Vector3 b, Vector3 cornerC)
         {
-            // The query volume is expanded by the configured padding before candidates are
-            // collected.
+            // The volume is expanded by the configured padding before candidates are collected,
+            // and the same padded volume decides membership, as the padded preview shows.
             SelectionVolume volume = SelectionVolume
                 .FromThreePoints(a, b, cornerC)
                 .Expanded(PluginConfig.GetSelectionPadding());
 
             // Order matters. CollectCandidates clears the buffer and the map, refinement pieces
-            // are appended next, SetThreeCorners consumes the buffer, and anything still unmapped
+            // are appended next, SetCorners consumes the buffer, and anything still unmapped
             // is resolved last.
             CollectCandidates(volume);
             AppendRefinementPiecesToCandidates();
 
             bool persistRefinements = IsPersistRefinementsEnabled();
 
-            _state.SetThreeCorners(
-                a.x,
-                a.y,
-                a.z,
-                b.x,
-                b.y,
-                b.z,
-                cornerC.x,
-                cornerC.y,
-                cornerC.z,
-                CandidateBuffer,
-                persistRefinements: persistRefinements);
+            _state.SetCorners(volume, CandidateBuffer, persistRefinements: persistRefinements);
 
             EnsureRefinementRootsMapped();
         }
