@@ -218,6 +218,14 @@ namespace CyriVex.Host
                 System.Console.WriteLine(message);
             }
 
+            // Drawn world lines (box edges, corner crosses, highlights), counted per name and colour.
+            foreach (IGrouping<string, LineRenderer> group in Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None)
+                .Where(l => l.enabled)
+                .GroupBy(l => $"{l.name.TrimEnd('0', '1', '2', '3', '4', '5', '6', '7', '8', '9').TrimEnd('_')} ({l.startColor.r:F2}, {l.startColor.g:F2}, {l.startColor.b:F2})"))
+            {
+                System.Console.WriteLine($"[Line] {group.Key} x{group.Count()}");
+            }
+
             if (GUIManager.CustomGUIFront && GUIManager.CustomGUIFront.activeInHierarchy)
             {
                 foreach (Text text in GUIManager.CustomGUIFront.GetComponentsInChildren<Text>())
