@@ -15,6 +15,7 @@ namespace CyriVex.Tests
 {
     public class CatalogTests
     {
+        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
 
         [Fact]
         public void FirstStartGeneratesCatalogRefreshesAndHotReloadsIntoTheLineTool()
