@@ -44,6 +44,9 @@ namespace CyriVex.Host
         internal static HostSession Start(string bepInExRoot)
         {
             EngineLoop.Reset();
+            // A new world starts with an empty hammer: a tool left selected by an earlier session in
+            // this process would otherwise start its CyriVex tool on the first frame.
+            InfinityHammer.Selection.Clear();
             Paths.SetRoot(Path.GetFullPath(bepInExRoot));
             HostWorld.Build();
             HostSession session = new HostSession();
