@@ -166,10 +166,19 @@ namespace CyriVex.Host
 
         private static void Click(string label)
         {
+            // "TEXT#N" clicks the Nth such button, for panels whose rows share a label such as "+".
+            int skip = 0;
+            int hash = label.LastIndexOf('#');
+            if (hash > 0 && int.TryParse(label.Substring(hash + 1), out int nth))
+            {
+                label = label.Substring(0, hash);
+                skip = nth - 1;
+            }
+
             foreach (Button button in Object.FindObjectsByType<Button>(FindObjectsSortMode.None))
             {
                 Text text = button.GetComponentInChildren<Text>();
-                if (text && text.text.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (text && text.text.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0 && skip-- == 0)
                 {
                     System.Console.WriteLine("[Click] " + text.text);
                     button.onClick.Invoke();

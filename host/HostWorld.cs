@@ -100,6 +100,8 @@ namespace CyriVex.Host
             player.SetLocalPlayer();
             ItemDrop.ItemData held = hammer.GetComponent<ItemDrop>().m_itemData.Clone();
             held.m_customData["infinity_hammer"] = "";
+            // As the game does for inventory items: key hints are keyed by the held item's drop prefab.
+            held.m_dropPrefab = hammer;
             player.GetInventory().AddItem(held);
             player.EquipItem(held);
             return player;
