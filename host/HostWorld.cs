@@ -48,7 +48,7 @@ namespace CyriVex.Host
             GameObject stone = Item(db, "Stone");
             GameObject wall = BuildPiece(scene, "wood_wall", "Wood wall", new Vector3(0f, 1f, 0f), new Vector3(2f, 2f, 0.2f), wood, 2);
             Snap(wall, new Vector3(-1f, 0f, 0f), new Vector3(1f, 0f, 0f), new Vector3(-1f, 2f, 0f), new Vector3(1f, 2f, 0f));
-            GameObject floor = BuildPiece(scene, "wood_floor", "Wood floor 2x2", new Vector3(0f, -0.05f, 0f), new Vector3(2f, 0.1f, 2f), wood, 2);
+            GameObject floor = BuildPiece(scene, "wood_floor", "Wood floor 2x2", new Vector3(0f, 0.05f, 0f), new Vector3(2f, 0.1f, 2f), wood, 2);
             Snap(floor, new Vector3(-1f, 0f, -1f), new Vector3(1f, 0f, -1f), new Vector3(-1f, 0f, 1f), new Vector3(1f, 0f, 1f));
             GameObject pole = BuildPiece(scene, "wood_pole", "Wood pole", new Vector3(0f, 1f, 0f), new Vector3(0.2f, 2f, 0.2f), wood, 1);
             Snap(pole, Vector3.zero, new Vector3(0f, 2f, 0f));

@@ -26,10 +26,11 @@ namespace CyriVex.Tests
             Root = Path.Combine(Path.GetTempPath(), "cyrivex-" + Guid.NewGuid().ToString("N"), "BepInEx");
             Directory.CreateDirectory(Path.Combine(Root, "config"));
             prepare?.Invoke(Root);
-            // The game loads the plugin once per process, so its "catalog built" flag would stay set from
-            // an earlier run in this test process; each run starts as a new process does.
+            // The game loads the plugin once per process, so its "catalog built" flag and its diagnostics log
+            // path would stay set from an earlier run in this test process; each run starts as a new process does.
             typeof(PrefabPlacementMetadata).GetField("_catalogInitialized", Private).SetValue(null, false);
             typeof(PrefabPlacementMetadata).GetField("_nextCatalogAttempt", Private).SetValue(null, 0f);
+            typeof(PieceRepeaterDiagnostics).GetField("_path", Private).SetValue(null, null);
             System.Console.SetOut(_out);
             Session = HostSession.Start(Root);
         }

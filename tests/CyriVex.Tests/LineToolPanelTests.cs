@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using CyriVex.Modules.PieceRepeater;
 using UnityEngine;
@@ -14,22 +13,6 @@ namespace CyriVex.Tests
     public class LineToolPanelTests
     {
         private static readonly string[] SampleWall = { "tool Line Tool", ":aim 7 1 6", ":key Mouse2" };
-
-        /// <summary>
-        /// The game loads the plugin once per process, so the catalog's "built" flag, the
-        /// diagnostics file path and Infinity Hammer's selected tool stay set from earlier sessions
-        /// in this test process; a first start begins without them.
-        /// </summary>
-        internal static HostRun FirstStart()
-        {
-            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
-            InfinityHammer.Selection.Clear();
-            typeof(PrefabPlacementMetadata).GetField("_catalogInitialized", Private).SetValue(null, false);
-            typeof(PrefabPlacementMetadata).GetField("_nextCatalogAttempt", Private).SetValue(null, 0f);
-            typeof(PieceRepeaterDiagnostics).GetField("_path", Private).SetValue(null, null);
-            return new HostRun();
-        }
-
         private static string Cfg(HostRun run, string key)
         {
             string text = File.ReadAllText(Path.Combine(run.ConfigDir, "com.jalvevel.valheim.cyrivex.cfg"));
@@ -45,7 +28,7 @@ namespace CyriVex.Tests
         [Fact]
         public void F7PanelButtonsWriteSolverSmoothingAndGapAndCloseHidesIt()
         {
-            using HostRun run = FirstStart();
+            using HostRun run = new HostRun();
             run.Run(SampleWall);
 
             string hud = run.Run(":key F7", ":hud");
@@ -69,7 +52,7 @@ namespace CyriVex.Tests
         [InlineData("LineTool.GapMeters", "0.26", "-#2", "GapMeters", "0.2")]
         public void PanelStepsAreClampedAndRounded(string entry, string start, string button, string key, string expected)
         {
-            using HostRun run = FirstStart();
+            using HostRun run = new HostRun();
             run.Run(":set " + entry + " " + start, "tool Line Tool", ":key F7", ":click " + button);
 
             Assert.Equal(expected, Cfg(run, key));
@@ -82,7 +65,7 @@ namespace CyriVex.Tests
         [InlineData(2, "0.1,0,0")]
         public void ShiftF7SaveWritesTheSampledPiecesOffsets(int stepClicks, string joinStart)
         {
-            using HostRun run = FirstStart();
+            using HostRun run = new HostRun();
             Assert.Contains("No sampled piece", run.Run("tool Line Tool", ":key LeftShift+F7", ":hud"));
             run.Run(":click Cancel");
 
@@ -106,7 +89,7 @@ namespace CyriVex.Tests
         [InlineData("no_such_piece", "not in the placement catalog")]
         public void SavingOffsetsNeedsACatalogSection(string prefab, string error)
         {
-            using HostRun run = FirstStart();
+            using HostRun run = new HostRun();
             string before = File.ReadAllText(Path.Combine(run.ConfigDir, "CyriVex", "PrefabPlacement", "VanillaPieces.yml"));
 
             Assert.False(PrefabPlacementMetadata.SaveEditableOffsets(prefab, Vector3.one, Vector3.one, Vector3.one, 1f, 1f, 1f, out string message));
@@ -117,7 +100,7 @@ namespace CyriVex.Tests
         [Fact]
         public void WriteDiagnosticsAppendsPlacementRecordsToTheLineToolLog()
         {
-            using HostRun run = FirstStart();
+            using HostRun run = new HostRun();
             string log = Path.Combine(run.Root, "logs", "CyriVex-LineTool.log");
             run.Run(SampleWall);
             run.Run(":aim 0 0 10", ":key Mouse0", ":aim 6 0 12", ":key LeftShift+Mouse0");
@@ -135,7 +118,7 @@ namespace CyriVex.Tests
         [Fact]
         public void KeyHintsFollowTheActiveToolAndSonicHintStatusPrintsThem()
         {
-            using HostRun run = FirstStart();
+            using HostRun run = new HostRun();
 
             string line = run.Run("tool Line Tool", "sonic_hint_status");
             Assert.Contains("Registered key hints for Hammer:_IH_Tool_Line Tool", line);

@@ -28,7 +28,7 @@ namespace CyriVex.Tests
 
         private static HostRun SampleWall(params string[] keys)
         {
-            HostRun run = LineToolPanelTests.FirstStart();
+            HostRun run = new HostRun();
             run.Run("sonic_shape_tool", ":aim 7 1 6", ":key Mouse2");
             run.Run(keys);
             run.Run(":aim 0 0 12", ":key Mouse0");
