@@ -40,7 +40,7 @@ namespace CyriVex.Tests
         [InlineData(null, "sonic_force_grow -4,-10 radius=abc radius=20 radius=1", ": matured 3 plant(s), hatched 1 egg(s).")]
         [InlineData(null, "sonic_force_grow -5.2,-10 radius=0.1", ": matured 1 plant(s), hatched 0 egg(s).")]
         [InlineData(null, "sonic_force_grow 0,-60 radius=80", ": matured 1 plant(s), hatched 1 egg(s).")]
-        public void CentreAndRadiusAreReadFromArguments(string setup, string command, string expected)
+        public void CentreAndRadiusAreReadFromArguments(string? setup, string command, string expected)
         {
             using var run = new HostRun();
             if (setup != null)

@@ -35,17 +35,6 @@ namespace CyriVex.Tests
 
         private static readonly string[] SampleWall = { "tool Line Tool", ":aim 7 1 6", ":key Mouse2" };
 
-        /// <summary>
-        /// The wall's Ready profile, as the catalog scan writes it on a first start; the scan runs once per
-        /// process, so a later session in the same test process would otherwise find no profile.
-        /// </summary>
-        private static void WallCatalog(string root)
-        {
-            string dir = Directory.CreateDirectory(Path.Combine(root, "config", "CyriVex", "PrefabPlacement")).FullName;
-            File.WriteAllText(Path.Combine(dir, "VanillaPieces.yml"), "\"wood_wall\":\n  ProfileType: EdgeChain\n  Enabled: true\n"
-                + "  Status: Ready\n  MeasurementSource: ProjectedSnapEdges\n  ShapeAxis: X\n  JoinStart: -1,0,0\n  JoinEnd: 1,0,0\n");
-        }
-
         [Fact]
         public void ToolActivatesFromBothCommandsAndEndsOnEscapeOrAnotherTool()
         {
@@ -75,7 +64,7 @@ namespace CyriVex.Tests
         [Fact]
         public void PathPlacesWallsEndToEndInOneUndoStepWithWheelYawAndSavedGap()
         {
-            using HostRun run = new HostRun(WallCatalog);
+            using HostRun run = new HostRun();
             run.Run("tool Line Tool");
             Assert.Contains("MMB samples a placed building piece first", run.Run(":aim 0 0 10", ":key Mouse0"));
             run.Run(SampleWall);
@@ -102,7 +91,7 @@ namespace CyriVex.Tests
         [Fact]
         public void TraceLaysOffsetRowsBesideWallAndRefusesAnotherKind()
         {
-            using HostRun run = new HostRun(WallCatalog);
+            using HostRun run = new HostRun();
             run.Run(SampleWall);
 
             string traced = run.Run(":aim 5 1 6", ":key RightAlt+Mouse2", ":aim 9 1 6", ":key RightAlt+Mouse2");

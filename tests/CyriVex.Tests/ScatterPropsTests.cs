@@ -143,7 +143,7 @@ namespace CyriVex.Tests
         [InlineData("sonic_scatter weight Rock -1", "Weight must be a number from 0 to 100", null)]
         [InlineData("sonic_scatter weight Rock x", "Weight must be a number from 0 to 100", null)]
         [InlineData("sonic_scatter weight Troll 1", "'Troll' is not in the Scatter Props samples.", null)]
-        public void WeightCommandSetsOrRefusesWeightsThatPlaceHonours(string line, string message, string only)
+        public void WeightCommandSetsOrRefusesWeightsThatPlaceHonours(string line, string message, string? only)
         {
             using HostRun run = Start();
             run.Run("sonic_scatter sample Rock", "sonic_scatter sample Bush");
@@ -160,7 +160,7 @@ namespace CyriVex.Tests
         [InlineData("0", 1)]
         [InlineData("3", 3)]
         [InlineData("40", 32)]
-        public void PaletteHoldsUpToTheClampedLimitAndToggleStillRemoves(string setting, int limit)
+        public void PaletteHoldsUpToTheClampedLimitAndToggleStillRemoves(string? setting, int limit)
         {
             using HostRun run = Start();
             if (setting != null)
