@@ -245,7 +245,6 @@ namespace UnityEngine
         internal static int s_frameCount;
 
         public static int frameCount => s_frameCount;
-        public static float time => (float)(s_frameCount / 60.0);
         public static float unscaledTime => (float)(s_frameCount / 60.0);
         public static float deltaTime => Step;
         public static float unscaledDeltaTime => Step;

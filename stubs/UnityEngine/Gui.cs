@@ -8,27 +8,21 @@ namespace UnityEngine
     {
         Normal = 0,
         Bold = 1,
-        Italic = 2,
-        BoldAndItalic = 3,
     }
 
-    /// <summary>Immediate-mode drawing; Label and Box record their text for the frame's OnGUI pass.</summary>
+    /// <summary>Immediate-mode drawing; Label records its text for the frame's OnGUI pass.</summary>
     public static class GUI
     {
         private static readonly List<string> s_recording = new List<string>();
         private static string[] s_frameTexts = new string[0];
 
         public static Color color { get; set; } = Color.white;
-        public static GUISkin skin { get; set; } = new GUISkin();
+        public static GUISkin skin { get; } = new GUISkin();
 
         /// <summary>Stand-in only: the texts drawn in the last completed OnGUI pass, which the host prints as the HUD.</summary>
         public static IReadOnlyList<string> FrameTexts => s_frameTexts;
 
         public static void Label(Rect position, string text, GUIStyle style = null) => s_recording.Add(text ?? "");
-
-        public static void Label(Rect position, GUIContent content, GUIStyle style = null) => s_recording.Add(content?.text ?? "");
-
-        public static void Box(Rect position, string text, GUIStyle style = null) => s_recording.Add(text ?? "");
 
         public static void DrawTexture(Rect position, Texture image)
         {
@@ -89,15 +83,11 @@ namespace UnityEngine
 
     public class GUISkin
     {
-        public GUIStyle label { get; set; } = new GUIStyle { normal = new GUIStyleState { textColor = Color.white } };
+        public GUIStyle label { get; } = new GUIStyle { normal = new GUIStyleState { textColor = Color.white } };
     }
 
     public class GUIContent
     {
-        public GUIContent()
-        {
-        }
-
         public GUIContent(string text)
         {
             this.text = text;

@@ -11,7 +11,6 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
         private static float s_pendingScroll;
 
         public static Vector2 mouseScrollDelta { get; private set; }
@@ -23,9 +22,9 @@ namespace UnityEngine
             {
                 s_down.Add(key);
             }
-            else if (!down && s_held.Remove(key))
+            else if (!down)
             {
-                s_up.Add(key);
+                s_held.Remove(key);
             }
         }
 
@@ -34,10 +33,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         /// <summary>Drops this frame's presses and wheel, as Unity does for one frame.</summary>
         public static void ResetInputAxes()
@@ -55,7 +52,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             s_down.Clear();
-            s_up.Clear();
             mouseScrollDelta = Vector2.zero;
         }
 

@@ -193,8 +193,6 @@ namespace UnityEngine
             return n > 0f ? new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n) : q;
         }
 
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
         /// <summary>Identity for a zero forward (Unity also logs); falls back to another up when up is parallel.</summary>
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
@@ -344,11 +342,10 @@ namespace UnityEngine
             m_Extents = size * 0.5f;
         }
 
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-        public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
-        public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+        public Vector3 center => m_Center;
+        public Vector3 size => m_Extents * 2f;
+        public Vector3 min => m_Center - m_Extents;
+        public Vector3 max => m_Center + m_Extents;
 
         public void SetMinMax(Vector3 min, Vector3 max)
         {
@@ -371,8 +368,8 @@ namespace UnityEngine
             m_Direction = direction.normalized;
         }
 
-        public Vector3 origin { get => m_Origin; set => m_Origin = value; }
-        public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
+        public Vector3 origin => m_Origin;
+        public Vector3 direction => m_Direction;
 
         public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
     }
@@ -393,10 +390,10 @@ namespace UnityEngine
             m_Height = height;
         }
 
-        public float x { get => m_X; set => m_X = value; }
-        public float y { get => m_Y; set => m_Y = value; }
-        public float width { get => m_Width; set => m_Width = value; }
-        public float height { get => m_Height; set => m_Height = value; }
+        public float x => m_X;
+        public float y => m_Y;
+        public float width => m_Width;
+        public float height => m_Height;
         public float xMax => m_X + m_Width;
         public float yMax => m_Y + m_Height;
     }

@@ -10,13 +10,6 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61,
     }
 
@@ -82,8 +75,6 @@ namespace UnityEngine
         /// <summary>Deferred to the end of the frame; the object stays usable until then.</summary>
         public static void Destroy(Object obj) => EngineLoop.QueueDestroy(obj);
 
-        public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
-
         public static void DontDestroyOnLoad(Object target)
         {
         }
@@ -127,8 +118,6 @@ namespace UnityEngine
             GameObject source = SourceObject(original);
             return source is null ? CloneLoose(original) : Clone(original, source, null, position, rotation);
         }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
         /// <summary>With worldPositionStays false the clone keeps the original's local pose under parent.</summary>
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
@@ -411,18 +400,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in _components)
-            {
-                if (type.IsInstanceOfType(c) && IsAlive(c))
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
         public T[] GetComponents<T>()
         {
             var found = new List<T>();
@@ -501,13 +478,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
 
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
-
-        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
-
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
 
         public void GetComponentsInChildren<T>(List<T> results) => _gameObject.GetComponentsInChildren(results);
 

@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         UseGlobal = 0,
         Ignore = 1,
-        Collide = 2,
     }
 
     /// <summary>One ray hit.</summary>
@@ -20,7 +19,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider is not null ? m_Collider.transform : null;
     }
 
     /// <summary>Only its presence matters (attachedRigidbody).</summary>
@@ -338,22 +336,6 @@ namespace UnityEngine
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             RaycastNonAlloc(new Ray(origin, direction), results, maxDistance, layerMask, queryTriggerInteraction);
-
-        /// <summary>The nearest hit.</summary>
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
-        {
-            hitInfo = default;
-            bool found = false;
-            foreach (RaycastHit hit in Cast(new Ray(origin, direction), maxDistance, layerMask, QueryTriggerInteraction.UseGlobal))
-            {
-                if (!found || hit.distance < hitInfo.distance)
-                {
-                    hitInfo = hit;
-                    found = true;
-                }
-            }
-            return found;
-        }
 
         /// <summary>The collider's shape placed at position/rotation (with its own scale); the point itself when inside.</summary>
         public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation) =>

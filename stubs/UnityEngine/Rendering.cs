@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's renderers, meshes, materials and shaders: display settings kept as data, plus Renderer.bounds from the mesh box.
+// Stand-in for UnityEngine's renderers, meshes, materials and shaders: display settings kept as data.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -9,8 +9,6 @@ namespace UnityEngine.Rendering
     {
         Off = 0,
         On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3,
     }
 }
 
@@ -27,60 +25,19 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
     }
 
-    /// <summary>Drawing settings as data; bounds is the world box around the local mesh box.</summary>
+    /// <summary>Drawing settings as data.</summary>
     public class Renderer : Component
     {
-        private Material[] _sharedMaterials = new Material[0];
-
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-
-        public Material sharedMaterial
-        {
-            get => _sharedMaterials.Length > 0 ? _sharedMaterials[0] : null;
-            set => _sharedMaterials = new[] { value };
-        }
+        public Material sharedMaterial { get; set; }
 
         /// <summary>Unity would hand out a per-renderer copy; here it is the same material.</summary>
         public Material material
         {
             get => sharedMaterial;
             set => sharedMaterial = value;
-        }
-
-        public Material[] sharedMaterials
-        {
-            get => (Material[])_sharedMaterials.Clone();
-            set => _sharedMaterials = (Material[])value.Clone();
-        }
-
-        /// <summary>The eight corners of the local box through the transform, boxed again in world axes.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                Mesh mesh = LocalMesh();
-                if (mesh is null)
-                {
-                    return new Bounds(transform.position, Vector3.zero);
-                }
-                Bounds local = mesh.bounds;
-                Vector3 min = local.min, max = local.max;
-                var world = new Bounds(transform.TransformPoint(min), Vector3.zero);
-                for (int i = 1; i < 8; i++)
-                {
-                    world.Encapsulate(transform.TransformPoint(new Vector3(
-                        (i & 1) != 0 ? max.x : min.x, (i & 2) != 0 ? max.y : min.y, (i & 4) != 0 ? max.z : min.z)));
-                }
-                return world;
-            }
-        }
-
-        internal virtual Mesh LocalMesh()
-        {
-            MeshFilter filter = GetComponent<MeshFilter>();
-            return filter is not null ? filter.sharedMesh : null;
         }
     }
 
@@ -91,8 +48,6 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-
-        internal override Mesh LocalMesh() => sharedMesh;
     }
 
     /// <summary>A polyline as data (preview lines).</summary>
@@ -116,8 +71,6 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 
     public class Material : Object

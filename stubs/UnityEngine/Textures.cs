@@ -5,25 +5,18 @@ namespace UnityEngine
 {
     public enum FilterMode
     {
-        Point = 0,
         Bilinear = 1,
-        Trilinear = 2,
     }
 
     public enum TextureWrapMode
     {
         Repeat = 0,
         Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3,
     }
 
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
         RGBA32 = 4,
-        ARGB32 = 5,
     }
 
     public enum RenderTextureFormat
@@ -167,11 +160,9 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        /// <summary>In pixels, as Unity reports it (Create takes it normalised).</summary>
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+            new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit };
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
         private Vector3 _localScale = Vector3.one;
 
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
-        public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
 
         public Vector3 position
@@ -28,30 +27,18 @@ namespace UnityEngine
             set => _localRotation = _parent is null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value.x, value.y, value.z);
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         /// <summary>Product of the scales up the chain (approximate under rotated non-uniform parents, as in Unity).</summary>
         public Vector3 lossyScale => _parent is null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => _parent;
 
         public int childCount => _children.Count;
 
         public Transform GetChild(int index) => _children[index];
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         /// <summary>Re-parents (refusing cycles); may wake the object if it becomes active in the hierarchy.</summary>
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -82,15 +69,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void LookAt(Vector3 worldPosition)
-        {
-            Vector3 direction = worldPosition - position;
-            if (direction != Vector3.zero)
-            {
-                rotation = Quaternion.LookRotation(direction, Vector3.up);
-            }
-        }
-
         /// <summary>Exact affine composition, so non-uniform scale under rotation is honoured.</summary>
         public Vector3 TransformPoint(Vector3 position)
         {
@@ -103,8 +81,6 @@ namespace UnityEngine
             Vector3 p = _parent is null ? position : _parent.InverseTransformPoint(position);
             return Unscale(Quaternion.Inverse(_localRotation) * (p - _localPosition), _localScale);
         }
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
         /// <summary>True for the transform itself as well as for its descendants, as in Unity.</summary>
         public bool IsChildOf(Transform parent)

@@ -12,8 +12,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
 
-        public void RemoveAllListeners() => _listeners.Clear();
-
         /// <summary>Listeners added or removed during the call take effect next time.</summary>
         public void Invoke()
         {
@@ -29,23 +27,11 @@ namespace UnityEngine
 {
     public enum TextAnchor
     {
-        UpperLeft = 0,
-        UpperCenter = 1,
-        UpperRight = 2,
-        MiddleLeft = 3,
         MiddleCenter = 4,
-        MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8,
     }
 
     public sealed class Font : Object
     {
-        public Font()
-        {
-        }
-
         public Font(string name)
         {
             this.name = name;
@@ -71,7 +57,7 @@ namespace UnityEngine.UI
         {
         }
 
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
     }
 }
 
