@@ -24,25 +24,18 @@ namespace BepInEx
     }
 
     /// <summary>
-    /// Declares a plugin that must (or may) load first; the host reads it to order loading.
+    /// Declares a plugin that must load first; nothing here loads plugins in order, so it is only declared.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags
         {
-            HardDependency = 1,
-            SoftDependency = 2
+            HardDependency = 1
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-
-        public DependencyFlags Flags { get; }
     }
 }

@@ -33,12 +33,9 @@ namespace BepInEx
                 info.Instance = this;
             }
 
-            Info = info;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
-
-        public PluginInfo Info { get; }
 
         public ConfigFile Config { get; }
 

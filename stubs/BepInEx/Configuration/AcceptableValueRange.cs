@@ -8,13 +8,6 @@ namespace BepInEx.Configuration
     /// </summary>
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
-
         public abstract object Clamp(object value);
 
         public abstract string ToDescriptionString();
@@ -26,7 +19,6 @@ namespace BepInEx.Configuration
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public AcceptableValueRange(T minValue, T maxValue)
-            : base(typeof(T))
         {
             if (maxValue.CompareTo(minValue) < 0)
             {

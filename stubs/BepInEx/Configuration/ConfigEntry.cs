@@ -114,7 +114,7 @@ namespace BepInEx.Configuration
                 }
 
                 _value = clamped;
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.Save();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }

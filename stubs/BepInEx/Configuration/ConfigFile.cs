@@ -36,10 +36,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
-        public bool SaveOnConfigSet { get; set; } = true;
-
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
         /// <summary>
         /// Finds a bound entry by section and key (the host's `:set` uses it).
         /// </summary>
@@ -92,11 +88,7 @@ namespace BepInEx.Configuration
                 _entries[definition] = entry;
             }
 
-            if (SaveOnConfigSet)
-            {
-                Save();
-            }
-
+            Save();
             return entry;
         }
 
@@ -147,19 +139,6 @@ namespace BepInEx.Configuration
                 Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
                 File.WriteAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
             }
-        }
-
-        /// <summary>
-        /// Called by an entry whose value changed: saves, then tells file-level listeners.
-        /// </summary>
-        internal void OnSettingChanged(ConfigEntryBase entry)
-        {
-            if (SaveOnConfigSet)
-            {
-                Save();
-            }
-
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
         }
 
         /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for BepInEx 5's small config types: ConfigDefinition, ConfigDescription, SettingChangedEventArgs.
+// Stand-in for BepInEx 5's small config types: ConfigDefinition, ConfigDescription.
 using System;
 
 namespace BepInEx.Configuration
@@ -44,18 +44,5 @@ namespace BepInEx.Configuration
         public string Description { get; }
 
         public AcceptableValueBase AcceptableValues { get; }
-    }
-
-    /// <summary>
-    /// Tells file-level listeners which entry changed.
-    /// </summary>
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting)
-        {
-            ChangedSetting = changedSetting;
-        }
-
-        public ConfigEntryBase ChangedSetting { get; }
     }
 }

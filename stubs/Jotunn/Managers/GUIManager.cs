@@ -28,11 +28,6 @@ namespace Jotunn.Managers
         /// </summary>
         public static GameObject CustomGUIFront { get; private set; }
 
-        /// <summary>
-        /// Host API: true while a plugin has asked to block the game's input (BlockInput).
-        /// </summary>
-        public static bool IsInputBlocked { get; private set; }
-
         public Font AveriaSerifBold { get; } = new Font("AveriaSerifLibre-Bold");
 
         public Color ValheimOrange { get; } = new Color(1f, 0.631f, 0.235f, 1f);
@@ -45,9 +40,11 @@ namespace Jotunn.Managers
             return false;
         }
 
+        /// <summary>
+        /// Nothing here reads a block flag (the host drives input itself), so there is nothing to set.
+        /// </summary>
         public static void BlockInput(bool block)
         {
-            IsInputBlocked = block;
         }
 
         /// <summary>

@@ -15,19 +15,13 @@ namespace Jotunn.Utils
 
     /// <summary>
     /// Declares how strictly a plugin must match between client and server; there is no server here,
-    /// so it is only recorded.
+    /// so it is only declared.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
         public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
         {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-
-        public VersionStrictness EnforceSameVersion { get; }
     }
 }
