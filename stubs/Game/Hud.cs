@@ -2,7 +2,6 @@
 // Localization, GameCamera and the build menu's BuildUi / BuildUiPieceButton. What they show goes to standard output.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using System.Text.RegularExpressions;
 using UnityEngine;
 
 /// <summary>
@@ -172,11 +171,6 @@ public class MessageHud : MonoBehaviour
         instance = this;
     }
 
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
-    {
-        Show(type, text);
-    }
-
     internal static void Show(MessageType type, string text)
     {
         string line = "[Message " + type + "] " + Localization.instance.Localize(text);
@@ -190,25 +184,17 @@ public class MessageHud : MonoBehaviour
 }
 
 /// <summary>
-/// Turns "$token" words into text; tokens without a translation stay as written.
+/// Turns "$token" words into text; no translation table is loaded here, so tokens stay as written.
 /// </summary>
 public class Localization
 {
     private static Localization s_instance;
-    private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
     public static Localization instance => s_instance ?? (s_instance = new Localization());
 
-    public void AddWord(string key, string value)
-    {
-        m_translations[key] = value;
-    }
-
     public string Localize(string text)
     {
-        return string.IsNullOrEmpty(text)
-            ? text ?? ""
-            : Regex.Replace(text, @"\$(\w+)", m => m_translations.TryGetValue(m.Groups[1].Value, out string word) ? word : m.Value);
+        return text ?? "";
     }
 }
 

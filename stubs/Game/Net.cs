@@ -27,10 +27,6 @@ public struct ZDOID : IEquatable<ZDOID>
         return UserID == 0L && ID == 0U;
     }
 
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
 
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
@@ -48,16 +44,14 @@ public class ZDO
     public ZDOID m_uid;
     private readonly int m_prefab;
     private readonly Vector3 m_position;
-    private readonly Quaternion m_rotation;
     private long m_owner;
     private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
 
-    public ZDO(ZDOID uid, int prefab, Vector3 position, Quaternion rotation, long owner)
+    public ZDO(ZDOID uid, int prefab, Vector3 position, long owner)
     {
         m_uid = uid;
         m_prefab = prefab;
         m_position = position;
-        m_rotation = rotation;
         m_owner = owner;
     }
 
@@ -69,10 +63,6 @@ public class ZDO
     public int GetPrefab() => m_prefab;
 
     public Vector3 GetPosition() => m_position;
-
-    public Quaternion GetRotation() => m_rotation;
-
-    public long GetOwner() => m_owner;
 
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
@@ -86,11 +76,6 @@ public class ZDO
     {
         m_vec3[hash] = value;
         IncreaseDataRevision();
-    }
-
-    public Vector3 GetVec3(int hash, Vector3 defaultValue)
-    {
-        return m_vec3.TryGetValue(hash, out Vector3 value) ? value : defaultValue;
     }
 
     public void IncreaseDataRevision()
@@ -131,7 +116,7 @@ public class ZDOMan
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash, Quaternion rotation)
     {
-        var zdo = new ZDO(new ZDOID(s_sessionID, m_nextUid++), prefabHash, position, rotation, s_sessionID);
+        var zdo = new ZDO(new ZDOID(s_sessionID, m_nextUid++), prefabHash, position, s_sessionID);
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }

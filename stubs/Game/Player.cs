@@ -64,17 +64,6 @@ public class Humanoid : Character
         return true;
     }
 
-    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
-    {
-        if (item == null || m_rightItem != item)
-        {
-            return;
-        }
-
-        m_rightItem = null;
-        SetupEquipment();
-    }
-
     /// <summary>
     /// Lets subclasses react when the held items change.
     /// </summary>

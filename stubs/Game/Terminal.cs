@@ -51,15 +51,9 @@ public class Terminal : MonoBehaviour
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             m_action = action;
             commands[command] = this;
         }
-
-        public string Command { get; }
-
-        public string Description { get; }
 
         public void RunAction(ConsoleEventArgs args)
         {
