@@ -128,6 +128,20 @@ namespace CyriVex.Tests
         }
 
         [Fact]
+        public void AnarchyOffWithSampledRockRefusesItWithoutThrowing()
+        {
+            using HostRun run = new HostRun();
+            run.Run("sonic_line_anarchy on", "tool Line Tool", ":frames 30", ":aim 10 0.5 -5", ":key Mouse2");
+
+            string output = run.Run("sonic_line_anarchy off", ":frames 2", ":aim 0 0 10", ":key Mouse0", "tool Shape Tool", ":frames 2");
+
+            Assert.Contains("Line Tool Anarchy Mode OFF. Fallback spacing is 2 m.", output);
+            Assert.Contains("enable this piece and give it a Ready profile in VanillaPieces.yml", output);
+            Assert.Contains("Shape Tool ready", output);
+            Assert.DoesNotContain("Exception", output);
+        }
+
+        [Fact]
         public void ActiveToolKeepsTheGamesPlacementAndInteractFromClicks()
         {
             using HostRun run = new HostRun();

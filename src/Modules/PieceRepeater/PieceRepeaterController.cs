@@ -3145,11 +3145,11 @@ namespace CyriVex.Modules.PieceRepeater
             position.y = aim.y + groundOffset;
             // Mirror the editable Hammer preview when a supporting build surface exists: snap a probe
             // first, then solve the selected source snap point.
-            if (EnsureSnapProbe(prefab) && InfinityHammerBridge.TryGetBuildSurface(
+            if (EnsureSnapProbe(prefab) && _snapProbe.GetComponent<Piece>() is Piece probePiece
+                && InfinityHammerBridge.TryGetBuildSurface(
                     Player.m_localPlayer, out Vector3 surfacePoint,
                     out Vector3 surfaceNormal, out bool editableHammer))
             {
-                Piece probePiece = _snapProbe.GetComponent<Piece>();
                 var snapPoints = new List<Transform>();
                 probePiece.GetSnapPoints(snapPoints);
                 _snapProbe.transform.SetPositionAndRotation(surfacePoint, rotation);
