@@ -67,9 +67,23 @@ namespace CyriVex.Host
         }
 
         /// <summary>
-        /// Runs one input line; false once the line asks to quit.
+        /// Runs one input line; false once the line asks to quit. A mistyped line (an unknown entry or
+        /// key, a value or number that doesn't parse) is reported and the session goes on.
         /// </summary>
         internal bool Execute(string line)
+        {
+            try
+            {
+                return Run(line);
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is KeyNotFoundException || e is IndexOutOfRangeException)
+            {
+                System.Console.WriteLine($"Bad host line: {line.Trim()} ({e.Message})");
+                return true;
+            }
+        }
+
+        private bool Run(string line)
         {
             line = line.Trim();
             if (line.Length == 0)
