@@ -186,6 +186,25 @@ namespace CyriVex.Tests
             Assert.Equal(0f, Quaternion.Angle(Quaternion.identity, rotation), 2);
         }
 
+        /// <summary>
+        /// A zigzag whose 2.25 m search window advances only 1.6 m: every sample still overlaps the
+        /// previous 2 m piece, so no fit is invented short of the path end.
+        /// </summary>
+        [Fact]
+        public void NextCenterIsRefusedWhileTheWholeWindowOverlaps()
+        {
+            var path = new List<Vector3>();
+            var distances = new List<float>();
+            for (int i = 0; i <= 12; i++)
+            {
+                path.Add(new Vector3(0.3f * i, 0f, i % 2 * 0.3f));
+                distances.Add(i * 0.3f * Mathf.Sqrt(2f));
+            }
+
+            Assert.False(PieceRepeaterPathMath.TryFindNextCenter(path, distances, 0f, distances[12], Vector3.zero, Vector3.right,
+                Vector3.right, 2f, 0.2f, 0f, 0.1f, 0f, out _, out _, out _));
+        }
+
         [Fact]
         public void PathSamplingInterpolatesByDistanceAndTangentIsFlat()
         {

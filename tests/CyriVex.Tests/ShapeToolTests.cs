@@ -87,6 +87,9 @@ namespace CyriVex.Tests
             }
         }
 
+        /// <summary>
+        /// A refused shape leaves the Line Tool free: switching to it, a path is placed.
+        /// </summary>
         [Theory]
         [InlineData("", "0.02 0 12", "Shape Tool: add more points or increase the size.")]
         [InlineData("I", "0 0 40", "Shape Tool: concentric infill exceeds the safe limit of 2048 placements.")]
@@ -96,6 +99,8 @@ namespace CyriVex.Tests
 
             Assert.Contains(message, run.Run(":aim " + aim, ":key LeftShift+Mouse0"));
             Assert.Empty(PlacedWalls(run));
+            run.Run("tool Line Tool", ":aim 0 0 10", ":key Mouse0");
+            Assert.Contains("Line Tool: placed 4 wood_wall", run.Run(":aim 6 0 12", ":key LeftShift+Mouse0"));
         }
 
         /// <summary>

@@ -1592,6 +1592,7 @@ namespace CyriVex.Modules.PieceRepeater
             {
                 _placements.Clear();
                 _outline.Clear();
+                _shapeLayoutOverLimit = false;
                 GeneratePathPreview(_points, GetSpacing(prefab), prefab);
                 return;
             }

@@ -50,8 +50,8 @@ namespace CyriVex.Modules.PieceRepeater
         /// <summary>
         /// Searches from cursor up to one length, width and gap ahead plus 5 cm for where the next
         /// piece meets the previous footprint. Returns false if that window is empty, no sample
-        /// clears minimumStep, the tangent vanishes, or a piece at the path end still overlaps by
-        /// more than 5 cm.
+        /// clears minimumStep, every sample in a window short of the path end overlaps, the
+        /// tangent vanishes, or a piece at the path end still overlaps by more than 5 cm.
         /// </summary>
         internal static bool TryFindNextCenter(
             IList<Vector3> path,
@@ -80,6 +80,7 @@ namespace CyriVex.Modules.PieceRepeater
 
             float accepted = lower;
             float firstOverlap = lower;
+            bool overlapToWindowEnd = false;
             var sampledCenter = SamplePathDistance(path, distances, lower);
             var centerOffset = sampledCenter - previousCenter;
             centerOffset.y = 0f;
@@ -146,11 +147,13 @@ namespace CyriVex.Modules.PieceRepeater
                     accepted = @unsafe;
                     break;
                 }
+                overlapToWindowEnd = accepted >= upper;
             }
 
             // If every sampled distance overlaps, do not invent a fit. Accepting
-            // barely more than the footprint would make the repeat overlap again.
-            if (accepted < cursor + minimumStep * 0.99f) return false;
+            // barely more than the footprint would make the repeat overlap again. At the path
+            // end the final check below decides instead.
+            if (accepted < cursor + minimumStep * 0.99f || (overlapToWindowEnd && upper < total)) return false;
 
             acceptedDistance = accepted;
             center = SamplePathDistance(path, distances, accepted);
