@@ -124,6 +124,8 @@ namespace CyriVex.Tests
             Assert.Contains("Removal skip wood_wall(Clone): ward denied", removed);
             Assert.Contains("Dismantle requested 3 (skipped 1); undo available", removed);
             Assert.Equal(1, CountOf(removed, "Undo step"));
+            // The ward-denied wall stays, so the undo step holds only the three removed.
+            Assert.Contains("Undo step 1: removed 3, spawned 3", removed);
             Assert.Equal(1, CountOf(removed, "wood_wall ("));
             Assert.Contains("wood_wall (20.00, 0.00, 16.00)", removed);
         }

@@ -254,7 +254,8 @@ namespace CyriVex.Modules.PrecisionAreaPipette
             HashSet<string> keys = _state.GetEffectiveSelection();
             if (keys.Count == 0)
             {
-                _hudLine = "Precision Area Pipette\nNothing selected to pick up.";
+                _hudNotice = "Nothing selected to pick up.";
+                _hudNoticeExpiresAt = Time.unscaledTime + 6f;
                 CyriVexPlugin.ModLogger?.LogWarning(
                     "[CyriVex] Pick-up ignored — effective selection is empty.");
                 return false;
@@ -270,7 +271,8 @@ namespace CyriVex.Modules.PrecisionAreaPipette
                 LogVerbose($"Added manually = {_state.AddedSelection.Count}");
                 LogVerbose($"Excluded manually = {_state.ExcludedSelection.Count}");
                 LogVerbose($"Effective selection = {keys.Count}");
-                _hudLine = $"Precision Area Pipette\nDry-run pick-up ({keys.Count} objects) — no hand-off.";
+                _hudNotice = $"Dry-run pick-up ({keys.Count} objects) — no hand-off.";
+                _hudNoticeExpiresAt = Time.unscaledTime + 6f;
                 return false;
             }
 
@@ -814,7 +816,8 @@ namespace CyriVex.Modules.PrecisionAreaPipette
             HashSet<string> keys = _state.GetEffectiveSelection();
             if (keys.Count == 0)
             {
-                _hudLine = "Precision Area Pipette\nNothing selected to remove.";
+                _hudNotice = "Nothing selected to remove.";
+                _hudNoticeExpiresAt = Time.unscaledTime + 6f;
                 return;
             }
 
@@ -835,7 +838,8 @@ namespace CyriVex.Modules.PrecisionAreaPipette
             // selection and restarts at Corner A.
             if (!ok && removed == 0)
             {
-                _hudLine = $"Precision Area Pipette\n{removalResult}";
+                _hudNotice = removalResult;
+                _hudNoticeExpiresAt = Time.unscaledTime + 6f;
                 return;
             }
 
@@ -844,7 +848,9 @@ namespace CyriVex.Modules.PrecisionAreaPipette
             string undoHint = WorldEditUndoBridge.IsAvailable && !PluginConfig.IsDryRunSelection()
                 ? "\nUndo: IH/WEC undo bind (often Keypad7)"
                 : string.Empty;
-            _hudLine = $"Precision Area Pipette\n{removalResult}{undoHint}\nSet Corner A";
+            _hudNotice = removalResult + undoHint;
+            _hudNoticeExpiresAt = Time.unscaledTime + 6f;
+            UpdateHudText();
             if (skipped > 0)
             {
                 LogVerbose($"Removal skipped = {skipped}");

@@ -87,13 +87,6 @@ internal static class SelectionRemoval
                     continue;
                 }
 
-                // The undo entry is recorded before the removal call. Objects without a valid ZDO
-                // get none.
-                if (wrapUndo && zdo != null)
-                {
-                    WorldEditUndoBridge.AddRemoveAction(zdo);
-                }
-
                 bool ok;
                 string error;
                 if (kind == RemovalKind.DismantleRefunds)
@@ -108,6 +101,12 @@ internal static class SelectionRemoval
                 if (ok)
                 {
                     requested++;
+                    // Only a removal that went through gets an undo entry, from the ZDO taken
+                    // before it. Objects without a valid ZDO get none.
+                    if (wrapUndo && zdo != null)
+                    {
+                        WorldEditUndoBridge.AddRemoveAction(zdo);
+                    }
                 }
                 else
                 {
@@ -128,7 +127,7 @@ internal static class SelectionRemoval
         var kindLabel = kind == RemovalKind.DismantleRefunds ? "Dismantle" : "Delete";
         summary = dryRun
             ? $"Dry-run {kindLabel.ToLowerInvariant()} {requested} (skipped {skipped})"
-            : $"{kindLabel} requested {requested} (skipped {skipped})" + (wrapUndo ? "; undo available" : string.Empty);
+            : $"{kindLabel} requested {requested} (skipped {skipped})" + (wrapUndo && requested > 0 ? "; undo available" : string.Empty);
 
         return requested > 0;
     }
@@ -168,9 +167,6 @@ internal static class SelectionRemoval
             return false;
         }
 
-        var removed = go.GetComponent<IRemoved>();
-        removed?.OnRemoved();
-
         var wnt = go.GetComponent<WearNTear>();
         if (wnt == null)
         {
@@ -178,6 +174,9 @@ internal static class SelectionRemoval
 
             return false;
         }
+
+        var removed = go.GetComponent<IRemoved>();
+        removed?.OnRemoved();
 
         wnt.Remove(false);
 
