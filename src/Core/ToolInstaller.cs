@@ -358,8 +358,9 @@ namespace CyriVex.Core
             ).Replace(new Options().PrecisionDescription, "A→B→C box. Alt+LMB/MMB refine, Shift+MMB copy, Ctrl+Del dismantle, Shift+Del delete. Keys are configurable in CyriVex.cfg.")
              .Replace(new Options().LineDescription, "MMB samples; click waypoints; Ctrl+click places. Q/E cycle build snap points; Right Alt+click snaps a waypoint to a piece joint. Wheel rotates repeated pieces in place; Alt+wheel adjusts the gap. F7 opens path settings; Shift+F7 edits offsets. Esc exits. Keys and modifiers can be changed in CyriVex.cfg.")
              .Replace("Lower by the selected amount. Hold <mod1> to smooth or <mod2> for free placement.", "Lowers terrain by the selected amount. Hold <mod1> to smooth; hold <mod2> for free placement.")
-             .Replace("Click route points; hold <alt> on the last click to finish. Hold <mod1> there to smooth edges. Scroll changes half-width.", "Click route points. Hold <mod2> to finish; also hold <mod1> on the final point for softer edges. Scroll to change half-width.")
-             .Replace("  finish: <alt>", "  finish: <mod2>")
+             .Replace("Click route points; hold " + new Options().PathFinishLabel + " on the last click to finish. Hold " + new Options().PathSmoothLabel + " there to smooth edges. Scroll changes half-width.", "Click route points. Hold <mod2> to finish; also hold <mod1> on the final point for softer edges. Scroll to change half-width.")
+             .Replace("  finish: " + new Options().PathFinishKey, "  finish: <mod2>")
+             .Replace("smooth=" + new Options().PathSmoothKey + "?", "smooth=<mod1>?")
              .Replace("smooth=<mod1>?0.5:0", "smooth=<mod1>?.5:0")
              .Replace(new Options().ScatterDescription, "MMB samples/removes props; Shift+MMB clears. Click scatters the mix; Alt+wheel changes count by 1. Current count is shown below. Radius wheel follows your Infinity Hammer bind.");
         }
