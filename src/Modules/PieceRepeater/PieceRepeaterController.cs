@@ -217,7 +217,7 @@ namespace CyriVex.Modules.PieceRepeater
         /// <summary>
         /// Last placed row; while set, further rows are offset from it instead of from the wall.
         /// </summary>
-        private System.Collections.Generic.List<Vector3> _traceAnchor;
+        private List<Vector3> _traceAnchor;
         /// <summary>
         /// One row width.
         /// </summary>
@@ -495,7 +495,7 @@ namespace CyriVex.Modules.PieceRepeater
         /// </summary>
         private int _catalogRevision = -1;
         // Tracing state: a wall sampled during this session, and the row seen from above.
-        private readonly System.Collections.Generic.List<Vector3> _traceBase = new System.Collections.Generic.List<Vector3>();
+        private readonly List<Vector3> _traceBase = new List<Vector3>();
         /// <summary>
         /// +1 or −1: which side of the wall's course the rows go.
         /// </summary>
@@ -507,8 +507,8 @@ namespace CyriVex.Modules.PieceRepeater
         /// <summary>
         /// Every traced row in the preview, innermost first; all are placed together.
         /// </summary>
-        private readonly System.Collections.Generic.List<System.Collections.Generic.List<Vector3>> _traceRows
-            = new System.Collections.Generic.List<System.Collections.Generic.List<Vector3>>();
+        private readonly List<List<Vector3>> _traceRows
+            = new List<List<Vector3>>();
         /// <summary>
         /// Counts rows added through TraceNextRow.
         /// </summary>
@@ -787,7 +787,7 @@ namespace CyriVex.Modules.PieceRepeater
             // session ends.
             VerifyRecentPlacements();
 
-            // Smart Fill V2 has no separate main-menu toggle. The first supported
+            // This tool has no separate main-menu toggle. The first supported
             // Infinity Hammer placement tool selected through Jotunn's build hook
             // starts it without stealing those same tool hotkeys.
             if (!_active && ToolRuntime.LocalPlayer
@@ -1178,12 +1178,12 @@ namespace CyriVex.Modules.PieceRepeater
                 // The first click locks the start piece. _points[0] is its centre, root + rotation
                 // · CenterOffset, not the raw aim, so the path begins through the piece.
                 if (_points.Count == 0 && ZNetScene.instance
-                    && ZNetScene.instance.GetPrefab(_prefabId) is GameObject smartFillPrefab)
+                    && ZNetScene.instance.GetPrefab(_prefabId) is GameObject startPrefab)
                 {
-                    ResolvedPrefabPlacement metadata = ResolvePlacementMetadata(smartFillPrefab);
+                    ResolvedPrefabPlacement metadata = ResolvePlacementMetadata(startPrefab);
                     Placement initial = AnarchyModeActive
                         ? GetAnarchyInitialPlacement(_aim, metadata)
-                        : GetInitialPlacement(smartFillPrefab, _aim, metadata);
+                        : GetInitialPlacement(startPrefab, _aim, metadata);
                     // Starting the path after an edge reversal uses the same deterministic symmetric-gap
                     // model as every continuing waypoint: lock the persistent reversal before sampling.
                     if (!AnarchyModeActive && TryGetInitialSnapPlacement(
@@ -1349,7 +1349,6 @@ namespace CyriVex.Modules.PieceRepeater
                 return;
             }
 
-            // This is deliberately independent of the playerbase.cs postfix, matching Smart Fill V2.
             // Remove every Jotunn-owned duplicate first. This covers the IH test path
             // cached by an earlier build when the active piece is selected again.
             KeyHintManager manager = KeyHintManager.Instance;
@@ -1375,11 +1374,11 @@ namespace CyriVex.Modules.PieceRepeater
 
             // The right-hand item is read first and the left-hand one as fallback; the hint is
             // keyed by that item's drop prefab name and the selected piece's name.
-            ItemDrop.ItemData leftItem =
+            ItemDrop.ItemData heldItem =
                 AccessTools.Field(typeof(Humanoid), "m_rightItem")?.GetValue(player) as ItemDrop.ItemData;
-            if (leftItem == null)
+            if (heldItem == null)
             {
-                leftItem = AccessTools.Field(typeof(Humanoid), "m_leftItem")
+                heldItem = AccessTools.Field(typeof(Humanoid), "m_leftItem")
                     ?.GetValue(player) as ItemDrop.ItemData;
             }
 
@@ -1387,16 +1386,16 @@ namespace CyriVex.Modules.PieceRepeater
                 = AccessTools.Field(typeof(Player), "m_buildPieces")?.GetValue(player) as PieceTable;
             Piece selectedPiece = pieceTable ? pieceTable.GetSelectedPiece() : null;
             // Without an item prefab or a selected piece no hint is added this frame.
-            if (leftItem?.m_dropPrefab == null
+            if (heldItem?.m_dropPrefab == null
                 || !selectedPiece)
             {
                 return;
             }
 
-            KeyHintConfig qeConfig = new KeyHintConfig();
-            qeConfig.Item = leftItem.m_dropPrefab.name;
-            qeConfig.Piece = selectedPiece.name;
-            qeConfig.ButtonConfigs = new[]
+            KeyHintConfig keyHintConfig = new KeyHintConfig();
+            keyHintConfig.Item = heldItem.m_dropPrefab.name;
+            keyHintConfig.Piece = selectedPiece.name;
+            keyHintConfig.ButtonConfigs = new[]
             {
                 new ButtonConfig
                 {
@@ -1443,7 +1442,6 @@ namespace CyriVex.Modules.PieceRepeater
                 }
             };
 
-            KeyHintConfig keyHintConfig = qeConfig;
             // Kept only once Jotunn accepts it.
             if (KeyHintManager.Instance.AddKeyHint(keyHintConfig))
             {
@@ -1524,7 +1522,7 @@ namespace CyriVex.Modules.PieceRepeater
             }
             Ray ray = new Ray(GameCamera.instance.transform.position, GameCamera.instance.transform.forward);
             RaycastHit[] hits = Physics.RaycastAll(ray, 50f, ~4, QueryTriggerInteraction.Ignore);
-            System.Array.Sort(hits, (left, right) => left.distance.CompareTo(right.distance));
+            Array.Sort(hits, (left, right) => left.distance.CompareTo(right.distance));
             for (int i = 0; i < hits.Length; i++)
             {
                 Collider collider = hits[i].collider;
@@ -1849,7 +1847,7 @@ namespace CyriVex.Modules.PieceRepeater
         }
 
         // A reversed edge chain enters at JoinEnd and leaves from JoinStart.
-        private bool IsReverseEdgeChain(System.Collections.Generic.IList<Vector3> points,
+        private bool IsReverseEdgeChain(IList<Vector3> points,
             ResolvedPrefabPlacement metadata)
         {
             if (!_hasLockedStartPlacement || points.Count == 0
@@ -1874,7 +1872,7 @@ namespace CyriVex.Modules.PieceRepeater
         /// world-direction snap is on. With the joint modifier the new leg is sized so the whole
         /// path becomes a whole number of spacings, which keeps every joint on the sample lattice.
         /// </summary>
-        private Vector3 GetPathWaypoint(Vector3 aim, System.Collections.Generic.IList<Vector3> pathPoints = null)
+        private Vector3 GetPathWaypoint(Vector3 aim, IList<Vector3> pathPoints = null)
         {
             pathPoints = pathPoints ?? _points;
             if (pathPoints.Count == 0)
@@ -1972,10 +1970,10 @@ namespace CyriVex.Modules.PieceRepeater
         /// path at spacing 2 m gives samples at 1, 3 and 5 m, while anchorFirst gives 0, 2 and 4 m.
         /// Fewer than two points, or under 5 cm of total length, yields an empty list.
         /// </summary>
-        private static List<Placement> SamplePolyline(System.Collections.Generic.IList<Vector3> points,
+        private static List<Placement> SamplePolyline(IList<Vector3> points,
             float spacing, bool anchorFirst = false,
-            System.Collections.Generic.IList<int> rawCounts = null,
-            System.Collections.Generic.IList<int> duplicateCounts = null)
+            IList<int> rawCounts = null,
+            IList<int> duplicateCounts = null)
         {
             List<Placement> placements = new List<Placement>();
             if (points == null || points.Count < 2)
@@ -2079,7 +2077,7 @@ namespace CyriVex.Modules.PieceRepeater
         /// Compares pieces shared with the preview from before the click. A piece counts as changed
         /// past 2 cm or 1°, which shows whether committing a waypoint disturbed earlier pieces.
         /// </summary>
-        private void LogWaypointSolve(System.Collections.Generic.IList<Placement> previous, Vector3 waypoint)
+        private void LogWaypointSolve(IList<Placement> previous, Vector3 waypoint)
         {
             int shared = Mathf.Min(previous != null ? previous.Count : 0, _placements.Count);
             int changed = 0;
@@ -2112,10 +2110,10 @@ namespace CyriVex.Modules.PieceRepeater
         /// adjacent edge anchors and therefore follows their real outside edge,
         /// while centre and inside pivots bridge the same angle.
         /// </summary>
-        private void BuildEdgeChainPath(System.Collections.Generic.IList<Vector3> path, float spacing,
+        private void BuildEdgeChainPath(IList<Vector3> path, float spacing,
             GameObject prefab, ResolvedPrefabPlacement metadata, float groundOffset, float fixedHeight,
-            System.Collections.Generic.IList<int> rawCounts,
-            System.Collections.Generic.IList<int> duplicateCounts)
+            IList<int> rawCounts,
+            IList<int> duplicateCounts)
         {
             if (path == null || path.Count < 2)
             {
@@ -2265,7 +2263,7 @@ namespace CyriVex.Modules.PieceRepeater
             nextInsideSide = Vector3.Cross(Vector3.up, nextDirection) * interiorSign;
         }
 
-        private static bool TryFindNextChordPoint(System.Collections.Generic.IList<Vector3> path,
+        private static bool TryFindNextChordPoint(IList<Vector3> path,
             Vector3 from, float chordLength, int startSegment, float startT,
             out Vector3 result, out int resultSegment, out float resultT)
         {
@@ -2317,14 +2315,14 @@ namespace CyriVex.Modules.PieceRepeater
         /// solver after the locked start, and everything else is sampled along the polyline.
         /// Downward fill runs last in each case.
         /// </summary>
-        private void GeneratePathPreview(System.Collections.Generic.IList<Vector3> points, float spacing, GameObject prefab)
+        private void GeneratePathPreview(IList<Vector3> points, float spacing, GameObject prefab)
         {
             ResolvedPrefabPlacement metadata = ResolvePlacementMetadata(prefab);
             if (IsTracing)
             {
                 // The rows traced along a wall: lay each along the wall's own course, in order,
                 // until the placement limit is reached.
-                System.Collections.Generic.List<System.Collections.Generic.List<Vector3>> rows;
+                List<List<Vector3>> rows;
                 // Stacked rows when there are any, otherwise the given points as a single row.
                 if (_traceRows.Count > 0)
                 {
@@ -2332,10 +2330,10 @@ namespace CyriVex.Modules.PieceRepeater
                 }
                 else
                 {
-                    rows = new System.Collections.Generic.List<System.Collections.Generic.List<Vector3>>();
-                    rows.Add(new System.Collections.Generic.List<Vector3>(points));
+                    rows = new List<List<Vector3>>();
+                    rows.Add(new List<Vector3>(points));
                 }
-                foreach (System.Collections.Generic.List<Vector3> row in rows)
+                foreach (List<Vector3> row in rows)
                 {
                     if (row.Count < 2)
                     {
@@ -2360,7 +2358,7 @@ namespace CyriVex.Modules.PieceRepeater
                 ExpandPlacementsDownToTerrain(prefab);
                 return;
             }
-            System.Collections.Generic.IList<Vector3> pathPoints = points;
+            IList<Vector3> pathPoints = points;
             // The smoothed curve replaces the polyline for sampling. The corner radius, clamped to
             // 0.25–6 m, is used only by the non-centripetal variant.
             if (PluginConfig.PieceRepeaterRoundedCorners.Value)
@@ -2377,8 +2375,8 @@ namespace CyriVex.Modules.PieceRepeater
             float fixedHeight = PieceRepeaterPathMath.ResolveFixedRootHeight(
                 firstWaypointHeight, metadata.CenterOffset.y,
                 _hasLockedStartPlacement, _lockedStartPlacement.Position.y);
-            var rawCounts = new System.Collections.Generic.List<int>();
-            var duplicateCounts = new System.Collections.Generic.List<int>();
+            var rawCounts = new List<int>();
+            var duplicateCounts = new List<int>();
             _lastPathCenterDeviation = 0f;
             // The locked start goes in first and the solver appends after it.
             if (metadata.ProfileType == RepeatProfileType.EdgeChain)
@@ -2527,11 +2525,11 @@ namespace CyriVex.Modules.PieceRepeater
         /// same surface or level rule as other pieces.
         /// </summary>
         private void BuildSplineFittedEdgeChain(
-            System.Collections.Generic.IList<Vector3> path, float spacing,
+            IList<Vector3> path, float spacing,
             GameObject prefab, ResolvedPrefabPlacement metadata,
             float groundOffset, float fixedHeight,
-            System.Collections.Generic.IList<int> rawCounts,
-            System.Collections.Generic.IList<int> duplicateCounts)
+            IList<int> rawCounts,
+            IList<int> duplicateCounts)
         {
             var run = new EdgeChainRun
             {
@@ -2550,7 +2548,7 @@ namespace CyriVex.Modules.PieceRepeater
                 root => ApplySurfaceHeightMode(root, groundOffset, fixedHeight));
         }
 
-        private static List<Vector3> RoundOutgoingCorners(System.Collections.Generic.IList<Vector3> points, float radius)
+        private static List<Vector3> RoundOutgoingCorners(IList<Vector3> points, float radius)
         {
             var rounded = new List<Vector3>();
             if (points == null || points.Count == 0)
@@ -2610,10 +2608,10 @@ namespace CyriVex.Modules.PieceRepeater
         /// least 4 m since the last one, and the path key differs too.
         /// </summary>
         private void LogPathDiagnostics(
-            System.Collections.Generic.IList<Vector3> points, float spacing,
+            IList<Vector3> points, float spacing,
             ResolvedPrefabPlacement metadata,
-            System.Collections.Generic.IList<int> rawCounts,
-            System.Collections.Generic.IList<int> duplicateCounts, GameObject prefab)
+            IList<int> rawCounts,
+            IList<int> duplicateCounts, GameObject prefab)
         {
             if (!PluginConfig.IsVerboseLogging() || points == null)
             {
@@ -2980,7 +2978,7 @@ namespace CyriVex.Modules.PieceRepeater
             // Keep the last placed row as the anchor, so further rows continue outward from it.
             if (_traceRows.Count > 0)
             {
-                _traceAnchor = new System.Collections.Generic.List<Vector3>(_traceRows[_traceRows.Count - 1]);
+                _traceAnchor = new List<Vector3>(_traceRows[_traceRows.Count - 1]);
             }
             _traceRows.Clear();
             _points.Clear();
@@ -3183,7 +3181,7 @@ namespace CyriVex.Modules.PieceRepeater
                     // and the root becomes the surface point plus (probe root − that boundary
                     // point), so the boundary touches the surface. The compared values are plain
                     // distances, and hits within 1 mm are ignored.
-                    float shortestRsq = float.PositiveInfinity;
+                    float shortestDistance = float.PositiveInfinity;
                     Vector3 targetBoundary = surfacePoint;
                     foreach (Collider collider in _snapProbe.GetComponentsInChildren<Collider>(true))
                     {
@@ -3200,16 +3198,16 @@ namespace CyriVex.Modules.PieceRepeater
                         Vector3 boundary = Physics.ClosestPoint(surfacePoint, collider,
                             collider.transform.position,
                             collider.transform.rotation.normalized);
-                        float distanceSquared = Vector3.Distance(boundary, surfacePoint);
-                        if (distanceSquared > 0.001f && !float.IsNaN(distanceSquared)
-                            && distanceSquared < shortestRsq)
+                        float distance = Vector3.Distance(boundary, surfacePoint);
+                        if (distance > 0.001f && !float.IsNaN(distance)
+                            && distance < shortestDistance)
                         {
-                            shortestRsq = distanceSquared;
+                            shortestDistance = distance;
                             targetBoundary = boundary;
                         }
                     }
                     // With no usable collider the root stays on the surface point.
-                    position = float.IsInfinity(shortestRsq) ? surfacePoint
+                    position = float.IsInfinity(shortestDistance) ? surfacePoint
                         : surfacePoint + _snapProbe.transform.position - targetBoundary;
                 }
             }
@@ -3362,12 +3360,12 @@ namespace CyriVex.Modules.PieceRepeater
                 * Quaternion.Euler(0f, metadata.YawOffset, 0f);
             // Same root rule as the initial lock: root = anchor − rotation·anchorLocal +
             // rotation·PositionOffset.
-            Vector3 lockedCenter = _lockedStartAnchorWorld
+            Vector3 lockedRoot = _lockedStartAnchorWorld
                 - lockedRotation * _lockedStartAnchorLocal
                 + lockedRotation * metadata.PositionOffset;
-            _lockedStartPlacement = new Placement(lockedCenter, lockedRotation);
+            _lockedStartPlacement = new Placement(lockedRoot, lockedRotation);
             // _points[0] follows the piece so the path still starts at its centre.
-            _points[0] = lockedCenter + lockedRotation * metadata.CenterOffset;
+            _points[0] = lockedRoot + lockedRotation * metadata.CenterOffset;
         }
 
         /// <summary>
@@ -3454,16 +3452,16 @@ namespace CyriVex.Modules.PieceRepeater
                 }
 
                 // These are diagnostics-only public API reads; never substitute their values on the build piece.
-                WearNTear wetInstance = instance.GetComponent<WearNTear>();
+                WearNTear wearNTear = instance.GetComponent<WearNTear>();
                 string support = "n/a";
-                if (wetInstance)
+                if (wearNTear)
                 {
                     try
                     {
                         // GetSupport is looked up by name; an absent or throwing method only
                         // changes the logged text.
                         object value = AccessTools.Method(typeof(WearNTear), "GetSupport")
-                            ?.Invoke(wetInstance, null);
+                            ?.Invoke(wearNTear, null);
                         support = value is float singleSupport
                             ? singleSupport.ToString("0.###") : "unavailable";
                     }
@@ -3479,7 +3477,7 @@ namespace CyriVex.Modules.PieceRepeater
                     + $" actual={instance.transform.position.ToString("F3")}"
                     + $" positionDelta={Vector3.Distance(verification.RequestedPosition, instance.transform.position).ToString("0.000")}m"
                     + $" rotationDelta={Quaternion.Angle(verification.RequestedRotation, instance.transform.rotation).ToString("0.0")}deg"
-                    + $" support={support} health={(wetInstance ? wetInstance.GetHealthPercentage().ToString("0.###") : "n/a")}");
+                    + $" support={support} health={(wearNTear ? wearNTear.GetHealthPercentage().ToString("0.###") : "n/a")}");
                 _placementVerifications.RemoveAt(i);
             }
         }
@@ -3846,7 +3844,7 @@ namespace CyriVex.Modules.PieceRepeater
                 {
                     // Preview the path with a virtual waypoint at the live mouse position. Solving the actual
                     // pending preview point would perpetually undo before it ever became a real joint.
-                    System.Collections.Generic.List<Vector3> previewPath = new System.Collections.Generic.List<Vector3>(_points);
+                    List<Vector3> previewPath = new List<Vector3>(_points);
                     // A finished trace is only its rows: no extra waypoint is added beyond them.
                     if (!IsTracing)
                     {
@@ -3868,8 +3866,7 @@ namespace CyriVex.Modules.PieceRepeater
                 else if (_mode == PieceRepeaterMode.Circle || _points.Count >= 1)
                 {
                     // Shapes use their first click as the center.
-                    Vector3 start = _mode == PieceRepeaterMode.Circle ? _points[0] : _points[0];
-                    GenerateLayoutWithAim(prefab, start, _aim);
+                    GenerateLayoutWithAim(prefab, _points[0], _aim);
                 }
             }
 
@@ -3891,7 +3888,7 @@ namespace CyriVex.Modules.PieceRepeater
             UpdatePieceGhosts();
             RefreshShapeToolCard();
         }
-        private void SetLine(LineRenderer line, System.Collections.Generic.IList<Vector3> points, bool loop)
+        private void SetLine(LineRenderer line, IList<Vector3> points, bool loop)
         {
             if (!line)
             {
@@ -3938,7 +3935,7 @@ namespace CyriVex.Modules.PieceRepeater
                 DestroyPieceGhosts();
                 _pieceGhostPrefabId = _prefabId;
             }
-            var activePlacements = new System.Collections.Generic.List<Placement>();
+            var activePlacements = new List<Placement>();
             if (_placements.Count > 0)
             {
                 // At most MaximumPreviewDots ghosts are shown; the placed batch is not limited by
@@ -4147,10 +4144,10 @@ namespace CyriVex.Modules.PieceRepeater
             }
 
             // Keep the actual circle visibly closed.
-            int capacity = Mathf.Clamp(Mathf.CeilToInt((Mathf.PI * 2f * radius) / spacing), 12, 96);
-            for (int i = 0; i < capacity; i++)
+            int outlinePointCount = Mathf.Clamp(Mathf.CeilToInt((Mathf.PI * 2f * radius) / spacing), 12, 96);
+            for (int i = 0; i < outlinePointCount; i++)
             {
-                float angle = Mathf.PI * 2f * i / capacity;
+                float angle = Mathf.PI * 2f * i / outlinePointCount;
                 _outline.Add(center + new Vector3(Mathf.Sin(angle) * radius, 0f, Mathf.Cos(angle) * radius));
             }
         }
@@ -4208,10 +4205,10 @@ namespace CyriVex.Modules.PieceRepeater
                 }
             }
 
-            int capacity = Mathf.Clamp(Mathf.CeilToInt((Mathf.PI * 2f * radius) / spacing), 12, 96);
-            for (int i = 0; i < capacity; i++)
+            int outlinePointCount = Mathf.Clamp(Mathf.CeilToInt((Mathf.PI * 2f * radius) / spacing), 12, 96);
+            for (int i = 0; i < outlinePointCount; i++)
             {
-                float angle = Mathf.PI * 2f * i / capacity;
+                float angle = Mathf.PI * 2f * i / outlinePointCount;
                 _outline.Add(center + new Vector3(Mathf.Sin(angle) * radius, 0f, Mathf.Cos(angle) * radius));
             }
         }
@@ -4222,32 +4219,32 @@ namespace CyriVex.Modules.PieceRepeater
         /// with half a spacing as the smallest half-extent. Example: a 3.3 m X drag at spacing 2 m
         /// gives a 3 m half-width, a 6 m side.
         /// </summary>
-        private void GenerateRectangle(Vector3 a, Vector3 b, float spacing, GameObject prefab,
+        private void GenerateRectangle(Vector3 center, Vector3 aim, float spacing, GameObject prefab,
             ResolvedPrefabPlacement metadata)
         {
             float width = Mathf.Max(spacing * 0.5f,
-                Mathf.Round(Mathf.Abs(b.x - a.x) * 2f / spacing) * spacing * 0.5f);
+                Mathf.Round(Mathf.Abs(aim.x - center.x) * 2f / spacing) * spacing * 0.5f);
             float depth = Mathf.Max(spacing * 0.5f,
-                Mathf.Round(Mathf.Abs(b.z - a.z) * 2f / spacing) * spacing * 0.5f);
-            float minX = a.x - width;
-            float maxX = a.x + width;
-            float minZ = a.z - depth;
-            float maxZ = a.z + depth;
+                Mathf.Round(Mathf.Abs(aim.z - center.z) * 2f / spacing) * spacing * 0.5f);
+            float minX = center.x - width;
+            float maxX = center.x + width;
+            float minZ = center.z - depth;
+            float maxZ = center.z + depth;
 
             Vector3[] corners = new[]
             {
-                new Vector3(minX, a.y, minZ),
-                new Vector3(maxX, a.y, minZ),
-                new Vector3(maxX, a.y, maxZ),
-                new Vector3(minX, a.y, maxZ)
+                new Vector3(minX, center.y, minZ),
+                new Vector3(maxX, center.y, minZ),
+                new Vector3(maxX, center.y, maxZ),
+                new Vector3(minX, center.y, maxZ)
             };
             if (_shapeFillMode == ShapeFillMode.Grid)
             {
-                GenerateFilledRectangle(a, Vector3.right, Vector3.forward, width, depth, spacing, metadata);
+                GenerateFilledRectangle(center, Vector3.right, Vector3.forward, width, depth, spacing, metadata);
             }
             else if (_shapeFillMode == ShapeFillMode.Concentric)
             {
-                GenerateConcentricRectangle(a, Vector3.right, Vector3.forward, width, depth,
+                GenerateConcentricRectangle(center, Vector3.right, Vector3.forward, width, depth,
                     spacing, GetShapeRingSpacing(prefab, metadata), prefab, metadata);
             }
             else
@@ -4926,7 +4923,7 @@ namespace CyriVex.Modules.PieceRepeater
         }
 
         /// <summary>Offsets a stored centreline for one additional traced row.</summary>
-        private System.Collections.Generic.List<Vector3> OffsetRow(System.Collections.Generic.List<Vector3> row)
+        private List<Vector3> OffsetRow(List<Vector3> row)
         {
             // Each further row is the previous one moved by the current offset on the same side,
             // flattened to the row height.
@@ -4942,10 +4939,10 @@ namespace CyriVex.Modules.PieceRepeater
             // sit one offset apart. Example: offset 1.5 m puts three rows at 1.5, 3 and 4.5 m from
             // the wall's course.
             _traceRows.Clear();
-            System.Collections.Generic.List<Vector3> anchor = _traceAnchor;
+            List<Vector3> anchor = _traceAnchor;
             for (int i = 0; i < count; i++)
             {
-                System.Collections.Generic.List<Vector3> row = anchor == null
+                List<Vector3> row = anchor == null
                     ? TracedRowPoints(_traceOffset)
                     : OffsetRow(anchor);
                 _traceRows.Add(row);
@@ -4992,10 +4989,10 @@ namespace CyriVex.Modules.PieceRepeater
 
             // Gather every placed piece of this same kind near enough to be part of the same course, and note
             // which ones were aimed at as the start and end.
-            var segments = new System.Collections.Generic.List<TraceSegment>();
+            var segments = new List<TraceSegment>();
             int startIndex = -1;
             int endIndex = -1;
-            Vector3 howTheToolWasAimed = wall.transform.position;
+            Vector3 searchCenter = wall.transform.position;
             foreach (WearNTear candidate in WearNTear.GetAllInstances())
             {
                 if (!candidate)
@@ -5005,7 +5002,7 @@ namespace CyriVex.Modules.PieceRepeater
                 Transform t = candidate.transform;
                 // Only placed pieces within TraceSearchRadius of the aimed piece can join the
                 // course.
-                if ((t.position - howTheToolWasAimed).sqrMagnitude > TraceSearchRadius * TraceSearchRadius)
+                if ((t.position - searchCenter).sqrMagnitude > TraceSearchRadius * TraceSearchRadius)
                 {
                     continue;
                 }
@@ -5035,7 +5032,7 @@ namespace CyriVex.Modules.PieceRepeater
             // which already-placed branch is "most downhill" at ordinary steps/corners.
             float heightTolerance = Mathf.Max(0.25f, wallBounds.size.y
                 * Mathf.Abs(wall.transform.lossyScale.y) * 0.75f);
-            var ordered = new System.Collections.Generic.List<Vector3>();
+            var ordered = new List<Vector3>();
             int chained;
             if (endPiece)
             {
@@ -5062,7 +5059,7 @@ namespace CyriVex.Modules.PieceRepeater
                 {
                     // Log where the walk from the start ended and what lies near it, to show the gap.
                     int towardEnd;
-                    System.Collections.Generic.List<Vector3> path = LineTrace.Chain(segments, startIndex,
+                    List<Vector3> path = LineTrace.Chain(segments, startIndex,
                         tolerance, span, TraceMaxPieces, out towardEnd);
                     if (path.Count >= 2)
                     {
@@ -5139,7 +5136,7 @@ namespace CyriVex.Modules.PieceRepeater
             {
                 // Beside the wall, the row rests at the aimed piece's lowest snap point; without
                 // any snap point the first vertex's height is used.
-                var wallSnapPoints = new System.Collections.Generic.List<Transform>();
+                var wallSnapPoints = new List<Transform>();
                 wall.GetSnapPoints(wallSnapPoints);
                 float lowestSnap = float.MaxValue;
                 foreach (Transform snap in wallSnapPoints)
@@ -5176,11 +5173,11 @@ namespace CyriVex.Modules.PieceRepeater
         }
 
         /// <summary>The wall course moved sideways by <paramref name="offset"/> and set at the row height.</summary>
-        private System.Collections.Generic.List<Vector3> TracedRowPoints(float offset)
+        private List<Vector3> TracedRowPoints(float offset)
         {
             // The side sign decides which way LineTrace.Offset moves the course.
-            System.Collections.Generic.List<Vector3> row = LineTrace.Offset(_traceBase, _traceSide * offset);
-            var points = new System.Collections.Generic.List<Vector3>(row.Count);
+            List<Vector3> row = LineTrace.Offset(_traceBase, _traceSide * offset);
+            var points = new List<Vector3>(row.Count);
             foreach (Vector3 p in row)
             {
                 points.Add(new Vector3(p.x, _traceRowY, p.z));
@@ -5209,7 +5206,7 @@ namespace CyriVex.Modules.PieceRepeater
             _points.Clear();
             _points.AddRange(TracedRowPoints(_traceOffset));
             _traceRows.Clear();
-            _traceRows.Add(new System.Collections.Generic.List<Vector3>(_points));
+            _traceRows.Add(new List<Vector3>(_points));
             _traceAnchor = null;
             // A traced row has no locked start piece.
             _hasLockedStartPlacement = false;
@@ -5309,14 +5306,14 @@ namespace CyriVex.Modules.PieceRepeater
         /// <summary>Lays a Ground Prop along a traced path, sampled at <c>spacing</c> along the curve. Each placement
         /// is <c>CenterOffset</c> back along its heading, with its bottom on the ground — the terrain, or the traced
         /// wall's own top — or at the row height in level mode.</summary>
-        private void GenerateTracedPropLayout(System.Collections.Generic.IList<Vector3> points, float spacing,
+        private void GenerateTracedPropLayout(IList<Vector3> points, float spacing,
             ResolvedPrefabPlacement metadata)
         {
             // Height priority: level mode uses the row height; on top, the piece below or else the
             // row height; beside the wall, the terrain or else the sampled row height is kept.
             float heightOffset = -metadata.BottomOffset;
             bool sameHeight = IsSameHeightHeld();
-            System.Collections.Generic.List<Placement> sampled = SamplePolyline(points, spacing);
+            List<Placement> sampled = SamplePolyline(points, spacing);
             foreach (Placement p in sampled)
             {
                 if (_placements.Count >= MaximumPlacements)
@@ -5345,7 +5342,7 @@ namespace CyriVex.Modules.PieceRepeater
                 _placements.Add(new Placement(position, rotation));
             }
         }
-        private void GenerateTracedLayout(System.Collections.Generic.IList<Vector3> points, GameObject prefab,
+        private void GenerateTracedLayout(IList<Vector3> points, GameObject prefab,
             ResolvedPrefabPlacement metadata)
         {
             // Walks the row in tiles one piece long plus the gap and puts one piece at each tile
@@ -5374,7 +5371,7 @@ namespace CyriVex.Modules.PieceRepeater
 
             // Centreline walked in tiles the width of the prefab's own footprint, so adjacent pieces touch.
             foreach (TraceTile tile in LineTrace.Tile(
-                new System.Collections.Generic.List<Vector3>(points), width, TraceCornerDegrees))
+                new List<Vector3>(points), width, TraceCornerDegrees))
             {
                 if (_placements.Count >= MaximumPlacements)
                 {
@@ -5427,24 +5424,24 @@ namespace CyriVex.Modules.PieceRepeater
 
         /// <summary>Log the pieces whose ends land closest to a chain end, so a second
         /// wall end that fails to join shows how far away it actually falls.</summary>
-        private static void LogNearestToPoint(System.Collections.Generic.List<TraceSegment> segments,
+        private static void LogNearestToPoint(List<TraceSegment> segments,
                                               Vector3 point, string label)
         {
             // Lists the five nearest ends by horizontal distance.
-            var rows = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<float, string>>();
+            var rows = new List<KeyValuePair<float, string>>();
             for (int i = 0; i < segments.Count; i++)
             {
                 Vector3[] ends = { segments[i].A, segments[i].B };
                 for (int e = 0; e < 2; e++)
                 {
                     float flat = new Vector2(ends[e].x - point.x, ends[e].z - point.z).magnitude;
-                    rows.Add(new System.Collections.Generic.KeyValuePair<float, string>(
+                    rows.Add(new KeyValuePair<float, string>(
                         flat, "#" + i + (e == 0 ? "a" : "b") + " " + flat.ToString("0.00")
                         + "m dy=" + (ends[e].y - point.y).ToString("0.00")));
                 }
             }
             rows.Sort((x, y) => x.Key.CompareTo(y.Key));
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             for (int r = 0; r < rows.Count && r < 5; r++)
             {
                 parts.Add(rows[r].Value);
@@ -5455,13 +5452,13 @@ namespace CyriVex.Modules.PieceRepeater
 
         /// <summary>Log where the traced start piece's own ends sit in relation to the other pieces of its kind,
         /// closest first, to show why the trace stopped there.</summary>
-        private static void LogTraceNeighbours(System.Collections.Generic.List<TraceSegment> segments,
+        private static void LogTraceNeighbours(List<TraceSegment> segments,
                                                int startIndex, Transform start)
         {
             // Lists the six nearest pieces by their closest end pair.
             Vector3[] ends = { segments[startIndex].A, segments[startIndex].B };
             string[] names = { "A", "B" };
-            var rows = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<float, string>>();
+            var rows = new List<KeyValuePair<float, string>>();
             for (int i = 0; i < segments.Count; i++)
             {
                 if (i == startIndex)
@@ -5485,11 +5482,11 @@ namespace CyriVex.Modules.PieceRepeater
                         }
                     }
                 }
-                rows.Add(new System.Collections.Generic.KeyValuePair<float, string>(best, "#" + i + " "
+                rows.Add(new KeyValuePair<float, string>(best, "#" + i + " "
                     + best.ToString("0.00") + "m " + bestText));
             }
             rows.Sort((x, y) => x.Key.CompareTo(y.Key));
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             for (int r = 0; r < rows.Count && r < 6; r++)
             {
                 parts.Add(rows[r].Value);
@@ -5503,18 +5500,18 @@ namespace CyriVex.Modules.PieceRepeater
                 + " joinTolerance=" + TraceJoinTolerance.ToString("0.00") + "m; closest: " + string.Join(" | ", parts.ToArray()));
         }
 
-        private static string FormatPoints(System.Collections.Generic.IList<Vector3> points)
+        private static string FormatPoints(IList<Vector3> points)
         {
-            var parts = new System.Collections.Generic.List<string>(points.Count);
+            var parts = new List<string>(points.Count);
             foreach (Vector3 p in points)
             {
                 parts.Add("(" + p.x.ToString("0.0") + "," + p.y.ToString("0.0") + "," + p.z.ToString("0.0") + ")");
             }
             return string.Join(" ", parts.ToArray());
         }
-        private static string FormatPlacements(System.Collections.Generic.IList<Placement> placements)
+        private static string FormatPlacements(IList<Placement> placements)
         {
-            var parts = new System.Collections.Generic.List<string>(placements.Count);
+            var parts = new List<string>(placements.Count);
             foreach (Placement p in placements)
             {
                 parts.Add("(" + p.Position.x.ToString("0.0") + "," + p.Position.y.ToString("0.0") + ","
@@ -5575,9 +5572,9 @@ namespace CyriVex.Modules.PieceRepeater
         /// <summary>
         /// Looked up once; when Hud has no such method, the card text is stored but not redrawn.
         /// </summary>
-        private static readonly System.Reflection.MethodInfo SetupPieceInfoMethod = typeof(Hud)
-            .GetMethod("SetupPieceInfo", System.Reflection.BindingFlags.Instance
-                | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public,
+        private static readonly MethodInfo SetupPieceInfoMethod = typeof(Hud)
+            .GetMethod("SetupPieceInfo", BindingFlags.Instance
+                | BindingFlags.NonPublic | BindingFlags.Public,
                 null, new[] { typeof(Piece) }, null);
     }
 }
