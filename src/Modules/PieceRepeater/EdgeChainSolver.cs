@@ -20,7 +20,7 @@ namespace CyriVex.Modules.PieceRepeater
             if(path==null||path.Count<2)return;
             // dist[i] is the horizontal distance along the path up to path[i]. Height is ignored,
             // so (0,0,0) to (3,5,4) gives dist {0, 5}.
-            var dist=new System.Collections.Generic.List<float>(path.Count){0f};
+            var dist=new List<float>(path.Count){0f};
             for(int i=1;i<path.Count;i++){Vector3 d=path[i]-path[i-1];d.y=0f;dist.Add(dist[i-1]+d.magnitude);}
             float length=dist[dist.Count-1];
             if(length<run.MinimumSpacing)return;
@@ -44,10 +44,10 @@ namespace CyriVex.Modules.PieceRepeater
             // rotation here so the piece does not turn twice.
             Quaternion yaw=run.HasLockedStart?Quaternion.Euler(0f,-run.WheelYaw,0f)*start.Rotation:start.Rotation;
             Vector3 dir=yaw*localDir.normalized;dir.y=0f;dir.Normalize();
-            Vector3 firstLaterPoint=path[1]-path[0];firstLaterPoint.y=0f;
+            Vector3 firstLeg=path[1]-path[0];firstLeg.y=0f;
             // The run must head along the path's first leg. When that leg has no horizontal
             // length, the direction is kept as it is.
-            if(firstLaterPoint.sqrMagnitude>0.0001f){firstLaterPoint.Normalize();if(Vector3.Dot(dir,firstLaterPoint)<0f)dir=-dir;}
+            if(firstLeg.sqrMagnitude>0.0001f){firstLeg.Normalize();if(Vector3.Dot(dir,firstLeg)<0f)dir=-dir;}
             float travel=0f; int guard=0;
             while(output.Count<run.MaxPlacements&&guard++<run.MaxPlacements)
             {

@@ -828,8 +828,8 @@ namespace CyriVex.Modules.PieceRepeater
             resolved.PositionOffset = shapePositionOffset;
             resolved.JoinStartOffset = joinStartOffset;
             resolved.JoinEndOffset = joinEndOffset;
-            resolved.ProfileType = (RepeatProfileType)(entry != null ? entry.ProfileType : RepeatProfileType.EdgeChain);
-            resolved.Status = (RepeatProfileStatus)(entry != null ? entry.Status : RepeatProfileStatus.NeedsReview);
+            resolved.ProfileType = entry != null ? entry.ProfileType : RepeatProfileType.EdgeChain;
+            resolved.Status = entry != null ? entry.Status : RepeatProfileStatus.NeedsReview;
             resolved.Enabled = entry != null && entry.Enabled;
             // This check uses the unclamped spacing, so a join pair shorter than 0.1 m still
             // places at 0.1 m but reports NeedsReview. Any EdgeChain without both joins is
