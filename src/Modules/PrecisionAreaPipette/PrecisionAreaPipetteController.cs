@@ -567,12 +567,12 @@ namespace CyriVex.Modules.PrecisionAreaPipette
             // height is 24 + title + body + 4. For example, a title of 22 and two body lines of 18
             // give body = 40 and height = 90.
             string[] lines = text.Split('\n');
-            const float panelWidth = 396f;
-            float titleHeight = _hudTitleStyle.CalcHeight(new GUIContent(lines[0]), panelWidth);
+            const float labelWidth = 396f;
+            float titleHeight = _hudTitleStyle.CalcHeight(new GUIContent(lines[0]), labelWidth);
             float bodyHeight = 0f;
             for (int i = 1; i < lines.Length; i++)
             {
-                bodyHeight += _hudBodyStyle.CalcHeight(new GUIContent(lines[i]), panelWidth) + 2f;
+                bodyHeight += _hudBodyStyle.CalcHeight(new GUIContent(lines[i]), labelWidth) + 2f;
             }
 
             float panelHeight = 24f + titleHeight + bodyHeight + 4f;
@@ -589,7 +589,7 @@ namespace CyriVex.Modules.PrecisionAreaPipette
             y += titleHeight + 4f;
             for (int i = 1; i < lines.Length; i++)
             {
-                float lineHeight = _hudBodyStyle.CalcHeight(new GUIContent(lines[i]), panelWidth);
+                float lineHeight = _hudBodyStyle.CalcHeight(new GUIContent(lines[i]), labelWidth);
                 GUI.Label(new Rect(panelRect.x + 12f, y, panelRect.width - 24f, lineHeight), lines[i], _hudBodyStyle);
                 y += lineHeight + 2f;
             }
@@ -933,9 +933,7 @@ namespace CyriVex.Modules.PrecisionAreaPipette
             CollectCandidates(volume);
             AppendRefinementPiecesToCandidates();
 
-            bool persistRefinements = IsPersistRefinementsEnabled();
-
-            _state.SetCorners(volume, CandidateBuffer, persistRefinements: persistRefinements);
+            _state.SetCorners(volume, CandidateBuffer, persistRefinements: IsPersistRefinementsEnabled());
 
             EnsureRefinementRootsMapped();
         }
@@ -983,10 +981,9 @@ namespace CyriVex.Modules.PrecisionAreaPipette
                     continue;
                 }
 
-                Vector3 position = zdo.GetPosition();
                 // The same canonical conversion as CollectCandidates is used, so appended
                 // candidates are compared in the same space.
-                Vector3 canonical = WorldEditBridge.GetCanonicalWorldPosition(position);
+                Vector3 canonical = WorldEditBridge.GetCanonicalWorldPosition(zdo.GetPosition());
                 CandidateBuffer.Add(new SelectionCandidate(new SelectionObjectId(key), canonical.x, canonical.y, canonical.z));
                 _keyToRoot[key] = root;
             }
@@ -1006,8 +1003,8 @@ namespace CyriVex.Modules.PrecisionAreaPipette
 
             // World-axis bounding sphere around the volume; the radius query is not rotation-aware.
             Vector3 center = (volume.Min + volume.Max) * 0.5f;
-            Vector3 halfBounds = volume.Max - volume.Min;
-            float radius = halfBounds.magnitude * 0.5f + QueryPadding;
+            Vector3 extent = volume.Max - volume.Min;
+            float radius = extent.magnitude * 0.5f + QueryPadding;
             if (radius < QueryPadding)
             {
                 radius = QueryPadding;
@@ -1036,8 +1033,7 @@ namespace CyriVex.Modules.PrecisionAreaPipette
                     continue;
                 }
 
-                Vector3 position = zdo.GetPosition();
-                Vector3 canonical = WorldEditBridge.GetCanonicalWorldPosition(position);
+                Vector3 canonical = WorldEditBridge.GetCanonicalWorldPosition(zdo.GetPosition());
                 // The key is the ZDOID's string form. TryResolveKeyToRoot parses this same format
                 // back into an ID.
                 string key = zdo.m_uid.ToString();

@@ -208,7 +208,7 @@ internal static class PrecisionAreaPipetteInput
         return false;
     }
 
-    private sealed class RaycastHitDistanceComparer : System.Collections.Generic.IComparer<RaycastHit>
+    private sealed class RaycastHitDistanceComparer : IComparer<RaycastHit>
     {
         internal static readonly RaycastHitDistanceComparer Instance = new();
         public int Compare(RaycastHit left, RaycastHit right)
@@ -392,10 +392,10 @@ internal static class PrecisionAreaPipetteInput
             return false;
         }
 
-        var domMod = PluginConfig.DismantleModifierKey != null
+        var dismantleMod = PluginConfig.DismantleModifierKey != null
             ? PluginConfig.DismantleModifierKey.Value
             : KeyCode.LeftControl;
-        if (domMod != KeyCode.None && ToolInput.WasModifierHeld(domMod))
+        if (dismantleMod != KeyCode.None && ToolInput.WasModifierHeld(dismantleMod))
         {
             return false;
         }
