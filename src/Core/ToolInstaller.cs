@@ -348,12 +348,12 @@ namespace CyriVex.Core
         private static string BuildLegacyV1Stock()
         {
             // Current template rewritten with the v1 header and texts.
-            var v4 = NormalizeNewlines(BuildOwnedDocument());
-            // Checksum(v4) equals the value BuildOwnedDocument wrote, since the checksum ignores
+            var currentTemplate = NormalizeNewlines(BuildOwnedDocument());
+            // Checksum(currentTemplate) equals the value BuildOwnedDocument wrote, since the checksum ignores
             // newline style and its own line. That lets the three header lines be matched and
             // swapped for the single v1 line.
-            return v4.Replace(
-                "# Mod-Version: " + SafeHeaderValue(new Options().ModVersion) + "\n# Template-Version: " + CurrentTemplateVersion + "\n# Template-Checksum: " + Checksum(v4),
+            return currentTemplate.Replace(
+                "# Mod-Version: " + SafeHeaderValue(new Options().ModVersion) + "\n# Template-Version: " + CurrentTemplateVersion + "\n# Template-Checksum: " + Checksum(currentTemplate),
                 "# Template-Version: 1"
             ).Replace(new Options().PrecisionDescription, "A→B→C box. Alt+LMB/MMB refine, Shift+MMB copy, Ctrl+Del dismantle, Shift+Del delete. Keys are configurable in CyriVex.cfg.")
              .Replace(new Options().LineDescription, "MMB samples; click waypoints; Ctrl+click places. Q/E cycle build snap points; Right Alt+click snaps a waypoint to a piece joint. Wheel rotates repeated pieces in place; Alt+wheel adjusts the gap. F7 opens path settings; Shift+F7 edits offsets. Esc exits. Keys and modifiers can be changed in CyriVex.cfg.")
@@ -466,11 +466,11 @@ namespace CyriVex.Core
                 // keeps the first outdated copy and is never replaced.
                 if (File.Exists(preferredPath)
                     && IsOwnedTemplateOutdated(current, options)) {
-                    var beta = Path.Combine(
+                    var preUpdateBackupPath = Path.Combine(
                         configRoot,
                         "infinity_tools_cyrivex.yaml.pre-version-update.bak");
-                    if (!File.Exists(beta)) {
-                        AtomicWrite(beta, current);
+                    if (!File.Exists(preUpdateBackupPath)) {
+                        AtomicWrite(preUpdateBackupPath, current);
                     }
                 }
                 AtomicWrite(preferredPath, nextOwned);

@@ -28,22 +28,22 @@ namespace CyriVex.Install
                 if (!PluginConfig.Enabled.Value || !PluginConfig.InstallInfinityHammerTools.Value)
                     return;
 
-                string assetDir = InfinityHammerBridge.FindConfigDirectory();
+                string configDir = InfinityHammerBridge.FindConfigDirectory();
                 // The config folder itself is never created here; only the tools subfolder beneath
                 // it is.
-                if (string.IsNullOrEmpty(assetDir) || !Directory.Exists(assetDir))
+                if (string.IsNullOrEmpty(configDir) || !Directory.Exists(configDir))
                 {
                     log?.LogWarning("BepInEx config path missing; skipped Infinity Hammer tool install.");
                     return;
                 }
 
-                string toolsDir = Path.Combine(assetDir, "tools");
+                string toolsDir = Path.Combine(configDir, "tools");
                 if (!Directory.Exists(toolsDir))
                     Directory.CreateDirectory(toolsDir);
 
                 ToolInstaller.Options opt = BuildOptions();
                 // Returns whether the owned file was written; the check below can still set this.
-                bool toolYamlChanged = ToolInstaller.WriteOwnedFile(assetDir, preferToolsSubfolder: true, opt);
+                bool toolYamlChanged = ToolInstaller.WriteOwnedFile(configDir, preferToolsSubfolder: true, opt);
 
                 // Upgrade stale owned files that predate the current contract.
                 string toolYaml = Path.Combine(toolsDir, "infinity_tools_cyrivex.yaml");
@@ -140,7 +140,7 @@ namespace CyriVex.Install
 
             return new ToolInstaller.Options
             {
-                ModVersion = "0.1.3",
+                ModVersion = CyriVexPlugin.PluginVersion,
                 PrecisionDescription = precision,
                 LineDescription = line,
                 ShapeDescription = shape,

@@ -549,10 +549,10 @@ namespace CyriVex.Integration
                 return false;
             }
 
-            var mask = typeof(Player).GetMethod(
+            var pieceRayTest = typeof(Player).GetMethod(
                 "PieceRayTest",
                 BindingFlags.Instance | BindingFlags.NonPublic);
-            if (mask == null)
+            if (pieceRayTest == null)
             {
                 return false;
             }
@@ -560,7 +560,7 @@ namespace CyriVex.Integration
             // Reflection writes out parameters back into this array. The surrounding code reads
             // index 0 as the point, index 1 as the normal and index 3 as the heightmap.
             object[] args = new object[] { null, null, null, null, null, false };
-            bool hit = (bool)mask.Invoke(player, args);
+            bool hit = (bool)pieceRayTest.Invoke(player, args);
             if (!hit)
             {
                 return false;
@@ -717,8 +717,7 @@ namespace CyriVex.Integration
 
                 // SelectEmpty runs only after a ghost exists. A failed ghost creation therefore
                 // leaves the hammer state untouched.
-                object ghostObj = _selectionCreateGhost.Invoke(null, new[] { objectSelection });
-                GameObject ghost = ghostObj as GameObject;
+                GameObject ghost = _selectionCreateGhost.Invoke(null, new[] { objectSelection }) as GameObject;
                 if (ghost == null)
                 {
                     userMessage = "[CyriVex] Infinity Hammer did not create a placement ghost. Restore Hammer placement mode and retry.";
