@@ -518,7 +518,7 @@ namespace CyriVex.Config
         internal static float GetSelectionPadding()
         {
             float value = SelectionPadding != null ? SelectionPadding.Value : 0.1f;
-            return (float)Math.Max(0, Math.Min(2, value));
+            return Math.Max(0, Math.Min(2, value));
         }
 
         /// <summary>

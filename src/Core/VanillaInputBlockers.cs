@@ -141,7 +141,7 @@ namespace CyriVex.Core
                         + " MMBdown=" + ToolInput.WasMouseButtonDown(2)
                         + " MMBheld=" + ToolInput.WasMouseButtonHeld(2)
                         + " lineActive=" + PieceRepeaterController.IsActive
-                        + " ihTool='" + (ToolRuntime.TryGetSelectedToolName(out var r) ? r : "<none>") + "'.");
+                        + " ihTool='" + (ToolRuntime.TryGetSelectedToolName(out var selected) ? selected : "<none>") + "'.");
                 }
             }
             return !suppressed;

@@ -45,7 +45,7 @@ namespace CyriVex.Modules.ForceGrow
 
             Plant[] plants = UnityEngine.Object.FindObjectsByType<Plant>(FindObjectsSortMode.None);
             float radiusSquared = radius * radius;
-            int matured = 0, hatched = 0, skipped = 0, failed = 0, ownershipFailures = 0;
+            int matured = 0, hatched = 0, skipped = 0, failed = 0, notUpdated = 0;
 
             foreach (Plant plant in plants)
             {
@@ -58,7 +58,7 @@ namespace CyriVex.Modules.ForceGrow
                 var view = plant.GetComponent<ZNetView>();
                 if (view == null || !view.IsValid() || view.GetZDO() == null)
                 {
-                    ownershipFailures++;
+                    notUpdated++;
                     continue;
                 }
                 // UpdateHealth runs before the status is read, so the check sees the status it
@@ -74,7 +74,7 @@ namespace CyriVex.Modules.ForceGrow
                 // updated.
                 if (plant.m_grownPrefabs == null || plant.m_grownPrefabs.Length == 0)
                 {
-                    ownershipFailures++;
+                    notUpdated++;
                     continue;
                 }
 
@@ -86,7 +86,7 @@ namespace CyriVex.Modules.ForceGrow
                 }
                 if (!view.IsOwner())
                 {
-                    ownershipFailures++;
+                    notUpdated++;
                     continue;
                 }
 
@@ -100,12 +100,12 @@ namespace CyriVex.Modules.ForceGrow
                     }
                     else
                     {
-                        ownershipFailures++;
+                        notUpdated++;
                     }
                 }
                 catch (Exception exception)
                 {
-                    ownershipFailures++;
+                    notUpdated++;
                     CyriVexPlugin.ModLogger?.LogWarning(
                         "Force Grow could not mature '" + plantName + "': " + exception.Message);
                 }
@@ -125,7 +125,7 @@ namespace CyriVex.Modules.ForceGrow
                     item == null || item.m_itemData == null ||
                     egg.m_grownPrefab == null)
                 {
-                    ownershipFailures++;
+                    notUpdated++;
                     continue;
                 }
 
@@ -142,7 +142,7 @@ namespace CyriVex.Modules.ForceGrow
                 }
                 if (!view.IsOwner())
                 {
-                    ownershipFailures++;
+                    notUpdated++;
                     continue;
                 }
 
@@ -155,7 +155,7 @@ namespace CyriVex.Modules.ForceGrow
                         egg.transform.rotation);
                     if (!grownObject)
                     {
-                        ownershipFailures++;
+                        notUpdated++;
                         continue;
                     }
 
@@ -180,7 +180,7 @@ namespace CyriVex.Modules.ForceGrow
                 }
                 catch (Exception exception)
                 {
-                    ownershipFailures++;
+                    notUpdated++;
                     CyriVexPlugin.ModLogger?.LogWarning(
                         "Force Grow could not hatch '" + eggName + "': " + exception.Message);
                 }
@@ -197,9 +197,9 @@ namespace CyriVex.Modules.ForceGrow
             {
                 result += "; " + skipped + " stacked egg(s) skipped";
             }
-            if (ownershipFailures > 0)
+            if (notUpdated > 0)
             {
-                result += "; " + ownershipFailures + " could not be updated";
+                result += "; " + notUpdated + " could not be updated";
             }
 
             Notify(args.Context, result + ".");

@@ -220,7 +220,7 @@ namespace CyriVex.Modules.ScatterProps
                 ToolRuntime.InBuildMode &&
                 !ToolRuntime.TextInputBlocked &&
                 CyriVex.Config.PluginConfig.ScatterSampleKey.Value == KeyCode.Mouse2 &&
-                CyriVex.Core.ToolInput.WasMouseButtonHeld(2) &&
+                ToolInput.WasMouseButtonHeld(2) &&
                 ToolRuntime.TryGetSelectedToolName(out string selectedTool) &&
                 string.Equals(selectedTool, "Scatter Props", StringComparison.OrdinalIgnoreCase);
         }
